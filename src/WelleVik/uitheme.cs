@@ -110,7 +110,7 @@ namespace WelleVik
             if (control != null) ApplyRoundedRegion(control, 10);
         }
 
-        private static void RoundedButtonPaint(object sender, PaintEventArgs e)
+        internal static void RoundedButtonPaint(object sender, PaintEventArgs e)
         {
             Button button = sender as Button;
             if (button == null || button.Width < 6 || button.Height < 6) return;
@@ -128,7 +128,7 @@ namespace WelleVik
             }
         }
 
-        private static GraphicsPath CreateRoundedPath(RectangleF rect, float radius)
+        internal static GraphicsPath CreateRoundedPath(RectangleF rect, float radius)
         {
             GraphicsPath path = new GraphicsPath();
             float diameter = Math.Min(radius * 2, Math.Min(rect.Width, rect.Height));
