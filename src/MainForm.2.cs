@@ -142,7 +142,7 @@ namespace WelleVik
             }
             else
             {
-                updateStatusLabel.Text = Localization.L("Versione aggiornata:" + System.Environment.NewLine + "v") + VersionInfo.Version;
+                updateStatusLabel.Text = Localization.L("Versione aggiornata:" + System.Environment.NewLine + "v") + VersionInfo.ProductVersion;
                 updateStatusLabel.ForeColor = Color.Green;
                 if (updateDownloadButton != null)
                 {
@@ -179,7 +179,7 @@ namespace WelleVik
                 await Task.Run(delegate()
                 {
                     MailService.Send(cfg, password, "Test - " + (cfg.MailSubject ?? "WelleVik"),
-                        Localization.L("Questa è una mail di prova inviata da WelleVik v") + VersionInfo.Version + ".", null);
+                        Localization.L("Questa è una mail di prova inviata da WelleVik v") + VersionInfo.ProductVersion + ".", null);
                 });
                 MessageBox.Show(Localization.L("Mail di prova inviata correttamente."), Localization.L("Mail"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -287,9 +287,9 @@ namespace WelleVik
             string profile;
             string schedule;
             if (ScheduledRequestQueue.TryDequeue(out profile, out schedule))
-                await RunScheduledProfileAsync(profile, schedule);
+                await RunScheduledBackupAsync(profile, schedule);
             else if (signalled)
-                await RunScheduledProfileAsync(null, null);
+                await RunScheduledBackupAsync(null, null);
         }
     }
 }

@@ -13,58 +13,6 @@ namespace WelleVik
 {
     public sealed partial class MainForm : Form
     {
-        private async Task DisconnectGmailAsync()
-        {
-            if (MessageBox.Show(Localization.L("Eliminare il token OAuth Gmail sul computer corrente?"),
-                Localization.L("Gmail"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                return;
-
-            AppConfig config = AppConfig.Load();
-            try
-            {
-                await GmailOAuthService.DisconnectAsync(config);
-                MessageBox.Show(Localization.L("State Gmail disconnesso e token eliminato."), Localization.L("Gmail"),
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(Localization.L("Disconnessione Gmail non riuscita: ") + ex.Message, Localization.L("Gmail"),
-                    MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        }
-
-        private async Task SendTestMailAsync(Button button)
-        {
-            button.Enabled = false;
-            try
-            {
-                AppConfig config = AppConfig.Load();
-                string diagnostics = Localization.L("Nessun problema rilevato.");
-                await Task.Factory.StartNew(() =>
-                {
-                    string failureKey;
-                    config.ValidateMailSettings(false, out failureKey);
-                    diagnostics = SendFallbackReportMail(config,
-                        Localization.L("Test mail da ZalnoNia Backup"),
-                        Localization.L("Questa e' una mail di test inviata prima di avviare un backup."));
-                });
-                MessageBox.Show(Localization.L("Test mail inviato con successo.") + "\r\n" + diagnostics,
-                    Localization.L("Report mail"), MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
-            catch (Exception ex)
-            {
-                string header = "Test mail non riuscito";
-                try { header = FriendlyMailError(ex); } catch { header = ex.Message; }
-                MessageBox.Show(Localization.L(header) + "\r\n\r\n" + Localization.L("Dettaglio tecnico: ") +
-                    ex.ToString(), Localization.L("Report mail"),
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-            finally
-            {
-                button.Enabled = true;
-            }
-        }
-
         private bool ShouldSendBackupMail(AppConfig config, string outcome)
         {
             if (!config.MailEnabled)
@@ -76,31 +24,88 @@ namespace WelleVik
             return true;
         }
 
-        private async Task SendBackupMailSafeAsync(AppConfig config, string outcome, string errorMessage)
+        private Control CreatePerformancePanel()
         {
-            if (!ShouldSendBackupMail(config, outcome))
-                return;
-            try
-            {
-                string diagnostics = await Task.Factory.StartNew<string>(delegate
-                {
-                    string subject = MailSubject(config, outcome);
-                    string body = "Report backup ZalnoNia\r\n" + LogService.LogFile;
-                    if (!string.IsNullOrEmpty(errorMessage))
-                        body += "\r\n\r\nErrore:\r\n" + errorMessage;
-                    string[] attachments = config.AttachLogToMail && File.Exists(LogService.LogFile) ? new[] { LogService.LogFile } : new string[0];
-                    return SendFallbackReportMail(config, subject, body, attachments);
-                });
-                ShowTrayTip(Localization.L("Mail di report inviata"), diagnostics, ToolTipIcon.Info);
-            }
-            catch (Exception mailEx)
-            {
-                Log("ERRORE invio mail di report: " + mailEx.Message, true);
-                ShowTrayTip(Localization.L("Errore invio mail"), mailEx.Message, ToolTipIcon.Warning);
-            }
+            TableLayoutPanel page=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=3,ColumnCount=1,AutoScroll=true,Padding=new Padding(4)}; page.RowStyles.Add(new RowStyle(SizeType.Absolute,200)); page.RowStyles.Add(new RowStyle(SizeType.Absolute,300)); page.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+            GroupBox profileGroup=new GroupBox{Text=Localization.L("1. Profilo prestazioni"),Dock=DockStyle.Fill,Padding=new Padding(12)};
+            perfSafe=new RadioButton{Text=Localization.L("Sicuro e verificato"),Location=new Point(18,28),AutoSize=true}; perfBalanced=new RadioButton{Text=Localization.L("Bilanciato (consigliato)"),Location=new Point(18,56),AutoSize=true};
+            perfFast=new RadioButton{Text=Localization.L("Veloce"),Location=new Point(18,84),AutoSize=true}; perfCustom=new RadioButton{Text=Localization.L("Personalizzato"),Location=new Point(18,112),AutoSize=true};
+            profileGroup.Controls.AddRange(new Control[]{perfSafe,perfBalanced,perfFast,perfCustom,new Label{Text=Localization.L("I profili impostano automaticamente i valori. Selezionando Personalizzato puoi modificarli liberamente."),Location=new Point(18,145),Size=new Size(880,36),ForeColor=Color.DimGray}});
+            GroupBox parameters=new GroupBox{Text=Localization.L("2. Parametri del profilo"),Dock=DockStyle.Fill,Padding=new Padding(12)};
+            TableLayoutPanel grid=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=8,Padding=new Padding(4)}; grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,380)); grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
+            perfDiskCopies=new NumericUpDown{Minimum=1,Maximum=32,Width=90}; perfCloudTransfers=new NumericUpDown{Minimum=1,Maximum=32,Width=90}; perfCloudChecks=new NumericUpDown{Minimum=1,Maximum=64,Width=90};
+            perfSkipUnchanged=new CheckBox{Text=Localization.L("Salta rapidamente i file già presenti e invariati"),AutoSize=true}; perfCatalog=new CheckBox{Text=Localization.L("Mantieni un catalogo locale dell'ultimo backup"),AutoSize=true};
+            perfVerification=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=180}; foreach(string v in new[]{"Nessuna","Rapida","Completa"}) perfVerification.Items.Add(new ComboOption(v,Localization.L(v)));
+            perfCompression=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=180}; foreach(string v in new[]{"Rapida","Bilanciata","Massima"}) perfCompression.Items.Add(new ComboOption(v,Localization.L(v)));
+            string[] labels={"Copie contemporanee NAS/rete (1-32; disco locale = 1):","Trasferimenti cloud contemporanei (1-32):","Controlli cloud contemporanei (1-64):",null,null,"Verifica dopo il trasferimento:","Compressione archivio .emmebackup:"};
+            Control[] inputs={perfDiskCopies,perfCloudTransfers,perfCloudChecks,perfSkipUnchanged,perfCatalog,perfVerification,perfCompression};
+            for(int i=0;i<inputs.Length;i++){ if(labels[i]!=null) grid.Controls.Add(new Label{Text=Localization.L(labels[i]),AutoSize=true,Anchor=AnchorStyles.Left},0,i); grid.Controls.Add(inputs[i],labels[i]==null?0:1,i); if(labels[i]==null) grid.SetColumnSpan(inputs[i],2); }
+            Label compressionHint=new Label{Text=Localization.L("Rapida = massima velocita; Bilanciata = compromesso consigliato; Massima = file piu piccolo ma maggiore uso CPU."),AutoSize=true,ForeColor=Color.DimGray}; grid.Controls.Add(compressionHint,0,7); grid.SetColumnSpan(compressionHint,2);
+            parameters.Controls.Add(grid);
+            perfSummary=new Label{Dock=DockStyle.Fill,ForeColor=Blue,Font=new Font("Segoe UI",9F,FontStyle.Bold),Padding=new Padding(8)};
+            foreach(RadioButton r in new[]{perfSafe,perfBalanced,perfFast,perfCustom}) r.CheckedChanged+=delegate{ UpdatePerformanceControls(); };
+            foreach(NumericUpDown n in new[]{perfDiskCopies,perfCloudTransfers,perfCloudChecks}) n.ValueChanged+=delegate{ UpdatePerformanceControls(); };
+            perfVerification.SelectedIndexChanged+=delegate{ UpdatePerformanceControls(); }; perfCompression.SelectedIndexChanged+=delegate{ UpdatePerformanceControls(); };
+            page.Controls.Add(profileGroup,0,0); page.Controls.Add(parameters,0,1); page.Controls.Add(perfSummary,0,2); return page;
         }
-
-
+        private void UpdatePerformanceControls()
+        {
+            if(perfCustom==null || perfSummary==null) return;
+            bool custom=perfCustom.Checked;
+            if(!custom)
+            {
+                // I profili predefiniti impostano i valori; Bilanciato usa quelli calcolati per questo computer.
+                bool safe=perfSafe.Checked, fast=perfFast.Checked;
+                perfDiskCopies.Value=safe?1:fast?Math.Min(32,PerformanceDefaults.DiskCopyConcurrency*2):PerformanceDefaults.DiskCopyConcurrency;
+                perfCloudTransfers.Value=safe?2:fast?Math.Min(32,PerformanceDefaults.CloudTransferConcurrency*2):PerformanceDefaults.CloudTransferConcurrency;
+                perfCloudChecks.Value=safe?4:fast?Math.Min(64,PerformanceDefaults.CloudCheckConcurrency*2):PerformanceDefaults.CloudCheckConcurrency;
+                perfSkipUnchanged.Checked=true; perfCatalog.Checked=true;
+                perfVerification.SelectedItem=ComboOption.Find(perfVerification,safe?"Completa":fast?"Nessuna":"Rapida");
+                perfCompression.SelectedItem=ComboOption.Find(perfCompression,safe?"Massima":fast?"Rapida":"Bilanciata");
+            }
+            foreach(Control c in new Control[]{perfDiskCopies,perfCloudTransfers,perfCloudChecks,perfSkipUnchanged,perfCatalog,perfVerification,perfCompression}) c.Enabled=custom;
+            perfSummary.Text=Localization.L("Impostazioni correnti: copie NAS ")+perfDiskCopies.Value+Localization.L(" | trasferimenti cloud ")+perfCloudTransfers.Value+Localization.L(" | controlli cloud ")+perfCloudChecks.Value+Localization.L(" | verifica ")+perfVerification.Text+Localization.L(" | compressione .emmebackup ")+perfCompression.Text;
+        }
+        private Control CreateMailPanel()
+        {
+            TableLayoutPanel page=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=3,ColumnCount=1,AutoScroll=true,Padding=new Padding(4)}; page.RowStyles.Add(new RowStyle(SizeType.Absolute,180)); page.RowStyles.Add(new RowStyle(SizeType.Absolute,210)); page.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+            GroupBox result=new GroupBox{Text=Localization.L("Invio del risultato del backup"),Dock=DockStyle.Fill,Padding=new Padding(12)};
+            mailEnabled=new CheckBox{Text=Localization.L("ABILITA INVIO EMAIL AL TERMINE DEL BACKUP"),Location=new Point(18,26),AutoSize=true,Font=new Font("Segoe UI",9F,FontStyle.Bold)};
+            Panel when=new Panel{Location=new Point(18,56),Size=new Size(300,110)}; Panel content=new Panel{Location=new Point(330,56),Size=new Size(280,80)}; Panel where=new Panel{Location=new Point(620,56),Size=new Size(300,80)};
+            mailAlways=new RadioButton{Text=Localization.L("Invia sempre"),Location=new Point(0,24),AutoSize=true}; mailErrors=new RadioButton{Text=Localization.L("Solo con errori o backup fallito"),Location=new Point(0,50),AutoSize=true}; mailFailure=new RadioButton{Text=Localization.L("Solo se il backup fallisce"),Location=new Point(0,76),AutoSize=true};
+            when.Controls.AddRange(new Control[]{new Label{Text=Localization.L("Quando inviare"),Location=new Point(0,0),AutoSize=true,Font=new Font("Segoe UI",9F,FontStyle.Bold)},mailAlways,mailErrors,mailFailure});
+            mailSummary=new RadioButton{Text=Localization.L("Log sintetico"),Location=new Point(0,24),AutoSize=true}; mailFull=new RadioButton{Text=Localization.L("Log completo"),Location=new Point(0,50),AutoSize=true};
+            content.Controls.AddRange(new Control[]{new Label{Text=Localization.L("Contenuto:"),Location=new Point(0,0),AutoSize=true,Font=new Font("Segoe UI",9F,FontStyle.Bold)},mailSummary,mailFull});
+            mailInBody=new RadioButton{Text=Localization.L("Log nel testo della mail"),Location=new Point(0,24),AutoSize=true}; mailAttachment=new RadioButton{Text=Localization.L("Log come allegato"),Location=new Point(0,50),AutoSize=true};
+            where.Controls.AddRange(new Control[]{mailInBody,mailAttachment});
+            result.Controls.AddRange(new Control[]{mailEnabled,when,content,where});
+            GroupBox message=new GroupBox{Text=Localization.L("Messaggio"),Dock=DockStyle.Fill,Padding=new Padding(12)};
+            TableLayoutPanel fields=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=4,RowCount=4,Padding=new Padding(4)}; fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,150)); fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50)); fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,150)); fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));
+            mailSubject=new TextBox{Dock=DockStyle.Fill}; mailRecipient1=new TextBox{Dock=DockStyle.Fill}; mailRecipient2=new TextBox{Dock=DockStyle.Fill}; mailRecipient3=new TextBox{Dock=DockStyle.Fill}; mailSenderName=new TextBox{Dock=DockStyle.Fill}; mailSenderAddress=new TextBox{Dock=DockStyle.Fill};
+            string[] messageLabels={"Oggetto della mail","Destinatario 1","Destinatario 2","Destinatario 3","Nome mittente","Indirizzo mittente"}; TextBox[] messageBoxes={mailSubject,mailRecipient1,mailRecipient2,mailRecipient3,mailSenderName,mailSenderAddress};
+            for(int i=0;i<messageBoxes.Length;i++){ int column=i%2*2, row=i/2; fields.Controls.Add(new Label{Text=Localization.L(messageLabels[i]),AutoSize=true,Anchor=AnchorStyles.Left},column,row); fields.Controls.Add(messageBoxes[i],column+1,row); }
+            message.Controls.Add(fields);
+            GroupBox method=new GroupBox{Text=Localization.L("Metodo di invio"),Dock=DockStyle.Fill,Padding=new Padding(12)};
+            mailUseGmailOAuth=new CheckBox{Text=Localization.L("Usa Gmail con autenticazione web"),Location=new Point(18,28),AutoSize=true};
+            mailConnectGmail=MakeButton(Localization.L("COLLEGA ACCOUNT GMAIL"),300,22,210,32); mailDisconnectGmail=MakeButton(Localization.L("SCOLLEGA ACCOUNT GMAIL"),520,22,210,32);
+            mailGmailStatus=new Label{Text=Localization.L("Non collegato"),Location=new Point(745,30),AutoSize=true,ForeColor=Color.DimGray};
+            mailSmtpServer=new TextBox{Location=new Point(150,74),Width=330}; mailSmtpPort=new NumericUpDown{Location=new Point(560,74),Width=90,Minimum=1,Maximum=65535,Value=587}; mailUseSsl=new CheckBox{Text=Localization.L("Usa SSL/TLS"),Location=new Point(680,75),AutoSize=true};
+            mailUsername=new TextBox{Location=new Point(150,110),Width=330}; mailPassword=new TextBox{Location=new Point(560,110),Width=220,UseSystemPasswordChar=true};
+            Button testMail=MakeButton(Localization.L("INVIA MAIL DI PROVA"),18,150,220,34);
+            method.Controls.AddRange(new Control[]{mailUseGmailOAuth,mailConnectGmail,mailDisconnectGmail,mailGmailStatus,new Label{Text=Localization.L("Server SMTP"),Location=new Point(18,77),AutoSize=true},mailSmtpServer,new Label{Text=Localization.L("Porta"),Location=new Point(500,77),AutoSize=true},mailSmtpPort,mailUseSsl,new Label{Text=Localization.L("Nome utente"),Location=new Point(18,113),AutoSize=true},mailUsername,new Label{Text=Localization.L("Password"),Location=new Point(500,113),AutoSize=true},mailPassword,testMail});
+            mailConnectGmail.Click+=(s,e)=>ConnectGmail(s); mailDisconnectGmail.Click+=(s,e)=>DisconnectGmail(); testMail.Click+=(s,e)=>SendTestMail(s);
+            mailEnabled.CheckedChanged+=delegate{ UpdateMailControls(); }; mailUseGmailOAuth.CheckedChanged+=delegate{ UpdateMailControls(); };
+            page.Controls.Add(result,0,0); page.Controls.Add(message,0,1); page.Controls.Add(method,0,2); return page;
+        }
+        private void UpdateMailControls()
+        {
+            if(mailEnabled==null) return;
+            bool on=mailEnabled.Checked, gmail=mailUseGmailOAuth.Checked;
+            foreach(Control c in new Control[]{mailAlways,mailErrors,mailFailure,mailSummary,mailFull,mailInBody,mailAttachment,mailSubject,mailRecipient1,mailRecipient2,mailRecipient3,mailSenderName,mailSenderAddress,mailUseGmailOAuth}) c.Enabled=on;
+            foreach(Control c in new Control[]{mailSmtpServer,mailSmtpPort,mailUseSsl,mailUsername,mailPassword}) c.Enabled=on && !gmail;
+            mailConnectGmail.Enabled=on && gmail;
+            mailDisconnectGmail.Enabled=on && gmail && !string.IsNullOrWhiteSpace(_config.MailGoogleRefreshTokenProtected);
+        }
         private GroupBox CreateStatusGroup()
         {
             GroupBox group = new GroupBox { Text = Localization.L("Stato"), Dock=DockStyle.Fill, Padding=new Padding(12) };

@@ -131,9 +131,8 @@ namespace WelleVik {
         LogScheduledError(ownerLogPath, ex);
         try {
           AppConfig cfg = AppConfig.LoadNamed(ownerProfileName);
-          BackupResult result = new BackupResult { StartedAt = DateTime.Now, EndedAt = DateTime.Now };
-          result.Errors.Add("Pianificazione '" + profileName + "': " + ex.Message);
-          cfg.MarkRunResult(result);
+          cfg.LastRunUtc = DateTime.UtcNow.ToString("o");
+          cfg.LastRunResult = "Pianificazione '" + profileName + "': " + ex.Message;
           cfg.Save();
         } catch { }
       } finally {
@@ -321,89 +320,6 @@ namespace WelleVik {
           LongPathSupport.DeleteFile(test); MessageBox.Show(Localization.L("Destinazione accessibile e scrivibile."), Localization.L("Test destinazione"), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
       } catch (Exception ex) { MessageBox.Show(ex.Message, Localization.L("Test destinazione"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
-    }
-
-    private async Task StartBackupAsync(bool unattended = false, IEnumerable<string> sourceOverride = null) {
-      if (sourceOverride == null) {
-        if (GetSourceItems().Count == 0) { MessageBox.Show(Localization.L("Aggiungi almeno una cartella o un file da copiare.")); return; }
-        var validation = ReadUi();
-        if (validation.EncryptionEnabled) {
-          if (encryptionPassword.Text != encryptionConfirm.Text) { MessageBox.Show(Localization.L("Le password di crittografia non coincidono.")); return; }
-          if (string.IsNullOrEmpty(encryptionPassword.Text)) { MessageBox.Show(Localization.L("Inserire una password di crittografia.")); return; }
-        }
-      }
-      try { _config = ReadUi(); _config.SaveRuntime(); } catch (Exception ex) { if (!unattended) MessageBox.Show(ex.Message, Localization.L("Crittografia")); else LogScheduledError(_config == null ? "" : _config.ProfileName, ex); ScheduleService.SaveLastRun(_config == null ? null : _config.ProfileName, false, ex.Message, ex.ToString()); return; }
-      _cts = new CancellationTokenSource();
-      SetRunning(true);
-      EnsureActivityForm();
-      var startedAt = DateTime.Now;
-      bool successful = false;
-      BackupResult completedResult = null;
-      string completedDiagnosticLog = null;
-      try {
-        OpenLogWriters();
-        _diagnosticLogWriter.WriteLine("WelleVik " + UpdateService.CurrentDisplayVersion());
-        _diagnosticLogWriter.WriteLine("Avvio backup: " + startedAt.ToString("G"));
-        if (unattended) {
-          LogScheduledMessage(_config == null ? "" : _config.ProfileName, "Backup programmato avviato: " + startedAt.ToString("G"));
-          LogScheduledMessage(_config == null ? "" : _config.ProfileName, "Configurazione in esecuzione: " + (_config.ProfileName ?? "n.d."));
-        }
-        if (unattended) ScheduleService.SaveLastRun(_config.ProfileName, false, Localization.L("Backup programmato avviato: ") + startedAt.ToString("G"), Localization.L("Avvio backup programmato"));
-        var sources = sourceOverride != null ? sourceOverride.ToList() : GetSourceItems().Select(x => x.Path).ToList();
-        try {
-          var engine = new BackupEngine(_config);
-          var result = await engine.RunAsync(sources, _cts.Token, UpdateBackupProgress).ConfigureAwait(true);
-          status.Text = result.SkippedFolders.Count > 0 ? Localization.L("Completato con avvisi") : Localization.L("Completato");
-          var elapsed = result.EndedAt - result.StartedAt;
-          _summaryLogWriter.WriteLine("================= Riepilogo backup =================");
-          _summaryLogWriter.WriteLine("Controllati: " + result.Scanned + "; Copiati/aggiornati: " + result.Copied + "; Byte: " + result.TotalBytes);
-          _summaryLogWriter.WriteLine("Cartelle non accessibili: " + result.SkippedFolders.Count);
-          _summaryLogWriter.WriteLine("Errori: " + result.Errors.Count);
-          _summaryLogWriter.WriteLine("Durata: " + result.EndedAt.ToString("G"));
-          _summaryLogWriter.WriteLine("Tempo impiegato: " + result.ElapsedText);
-          successful = result.Errors.Count == 0 && result.SkippedFolders.Count == 0;
-          completedResult = result;
-          completedDiagnosticLog = _currentDiagnosticLogPath;
-          if (unattended || !BackupActivityForm.IsBackupwindowOpen())
-            ShowBackupCompletion(result, (_config.ProfileName ?? "Predefinita") + ": " + status.Text, unattended, _currentLogPath);
-        } catch (OperationCanceledException) {
-          MessageBox.Show(Localization.L("Backup arrestato dall'utente."), Localization.L("Backup"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-          status.Text = Localization.L("Arrestato");
-          _summaryLogWriter.WriteLine("Backup arrestato dall'utente: " + DateTime.Now.ToString("G"));
-          if (unattended) ScheduleService.SaveLastRun(_config.ProfileName, false, Localization.L("Backup arrestato dall'utente"), "Piano " + _config.ProfileName + " arrestato dall'utente.");
-        } catch (ArchiveTooLargeException ex) {
-          MessageBox.Show(ex.Message + "\r\n\r\nApri Opzioni e seleziona Archivio unico ZalnoNia (consigliato), oppure disabilita i ZIP proprietari trasportabili.", Localization.L("Archivio proprietario"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-          status.Text = Localization.L("Interrotto: archivio troppo grande");
-          _summaryLogWriter.WriteLine("Backup interrotto: archivio proprietario troppo grande.");
-          if (unattended) ScheduleService.SaveLastRun(_config.ProfileName, false, "Backup interrotto: archivio proprietario troppo grande", ex.ToString());
-          SendUnattendedResult(false, Localization.L("Backup proprietario = troppo grande"), ex.ToString());
-        } catch (Exception ex) {
-          MessageBox.Show(ex.Message, Localization.L("Errore backup"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-          status.Text = Localization.L("Errore");
-          _summaryLogWriter.WriteLine("Backup interrotto per errore:");
-          _summaryLogWriter.WriteLine(ex.ToString());
-          if (unattended) ScheduleService.SaveLastRun(_config.ProfileName, false, ex.Message, ex.ToString());
-          SendUnattendedResult(false, Localization.L("Backup = errore"), ex.ToString());
-        }
-        _summaryLogWriter.WriteLine("=======================================================");
-        if (unattended) {
-          LogScheduledMessage(_config == null ? "" : _config.ProfileName, "Backup programmato terminato. Esito tecnico: " + (successful ? "OK" : "CON AVVISI/ERRORI"));
-          LogScheduledMessage(_config == null ? "" : _config.ProfileName, "Configurazione terminata: " + (_config.ProfileName ?? "n.d."));
-        }
-        if (unattended) ScheduleService.SaveLastRun(_config.ProfileName, successful, successful ? ("Backup completato " + DateTime.Now.ToString("G")) : Localization.L("Completato con avvisi o errori"), status.Text);
-        if (completedResult != null) SendUnattendedResult(successful, successful ? Localization.L("Backup = eseguito correttamente") : Localization.L("Backup = eseguito con errori"), BackupMailService.BuildSummary(completedResult, status.Text));
-      } catch (Exception ex) {
-        status.Text = Localization.L("Errore");
-        if (unattended) LogScheduledError(_config == null ? "" : _config.ProfileName, ex); else MessageBox.Show(ex.Message, Localization.L("Errore backup"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-        ScheduleService.SaveLastRun(_config == null ? null : _config.ProfileName, false, ex.Message, ex.ToString());
-        SendUnattendedResult(false, Localization.L("Backup = errore critico"), ex.ToString());
-      } finally {
-        CloseLogWriters();
-        try {
-          if (_cts != null) { _cts.Dispose(); _cts = null; }
-        } catch { }
-        try { SetRunning(false); } catch { }
-      }
     }
 
     private void StopBackup() { if (_cts != null) { stopButton.Enabled = false; stopButton.Text = Localization.L("ARRESTO IN CORSO..."); status.Text = Localization.L("Arresto in corso..."); if (_activityForm != null && !_activityForm.IsDisposed) _activityForm.RequestStop();

@@ -92,6 +92,7 @@ namespace WelleVik
             System.Collections.Generic.Dictionary<string, string[]> t,
             Localization.AddDelegate add)
         {
+            add(t, "L'apertura richiede una licenza attivata e non scaduta.", "Opening requires an activated, non-expired license.", "L'ouverture nécessite une licence activée et non expirée.", "Zum Öffnen ist eine aktivierte, nicht abgelaufene Lizenz erforderlich.", "打开需要已激活且未过期的许可证。", "열려면 활성화되고 만료되지 않은 라이선스가 필요합니다.");
             add(t, "Archivio .emmebackup non trovato.", "Archive .emmebackup not found.", "Archive .emmebackup introuvable.", "Archiv .emmebackup nicht gefunden.", "未找到 .emmebackup 存档。", ".emmebackup 아카이브를 찾을 수 없습니다.");
             add(t, "Password archivio ZalnoNia", "ZalnoNia archive password", "Mot de passe de l'archive ZalnoNia", "ZalnoNia-Archivpasswort", "ZalnoNia 存档密码", "ZalnoNia 아카이브 비밀번호");
             add(t, "Inserisci la password dell'archivio .emmebackup:", "Enter the password for the .emmebackup archive:", "Saisissez le mot de passe de l'archive .emmebackup :", "Geben Sie das Passwort des .emmebackup-Archivs ein:", "请输入 .emmebackup 存档的密码：", ".emmebackup 아카이브 비밀번호를 입력하세요:");

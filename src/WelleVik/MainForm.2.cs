@@ -22,7 +22,7 @@ namespace WelleVik
             var logoutButton = BottomButton(Localization.L("ESCI"));
             stopButton.Enabled = false;
             save.Click += (s, e) => SaveNamedConfiguration();
-            profiles.Click += (s, e) => ManageBackupProfiles();
+            profiles.Click += (s, e) => OpenBackupProfiles();
             startButton.Click += async (s, e) => await StartBackupAsync();
             reportButton.Click += (s, e) => ShowActivityRegister();
             logButton.Click += (s, e) => ShowCurrentLog();
@@ -256,6 +256,7 @@ namespace WelleVik
         {
             var cfg = new AppConfig();
             cfg.ProfileName = string.IsNullOrWhiteSpace(_config.ProfileName) ? "Predefinita" : _config.ProfileName;
+            cfg.ProfileId = _config.ProfileId;
             cfg.Sources = GetSourceItems().Select(x => x.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             cfg.SourceItems = GetSourceItems();
             cfg.Destination = destination.Text.Trim();
@@ -324,6 +325,7 @@ namespace WelleVik
                 NormalizeCloudLocalArchive(cfg);
                 cfg.ProfileName = name.Trim();
                 cfg.ScheduleProfileName = cfg.ProfileName;
+                if (!string.Equals(name, oldName, StringComparison.OrdinalIgnoreCase)) cfg.ProfileId = Guid.NewGuid().ToString("N");
                 cfg.LastRunUtc = string.Equals(name, oldName, StringComparison.OrdinalIgnoreCase) ? _config.LastRunUtc : string.Empty;
                 cfg.LastRunResult = string.Equals(name, oldName, StringComparison.OrdinalIgnoreCase) ? _config.LastRunResult : string.Empty;
                 if (!ValidateConfigurationBeforeSave(cfg)) return;
@@ -332,22 +334,6 @@ namespace WelleVik
                 UpdateActiveConfigurationLabel();
                 ApplyScheduleAfterSave(cfg, true);
             }
-        }
-
-        private async void ManageBackupProfiles()
-        {
-            List<BackupProfileSummary> summaries = AppConfig.ListProfileSummaries().ToList();
-            string current = string.IsNullOrWhiteSpace(_config.ProfileName) ? "Predefinita" : _config.ProfileName;
-            using (BackupProfilesDialog dialog = new BackupProfilesDialog(summaries, current, LoadConfigurationForHistory, profileName =>
-            {
-                if (string.Equals(AppConfig.NormalizeProfileName(profileName), AppConfig.NormalizeProfileName(_config.ProfileName), StringComparison.OrdinalIgnoreCase))
-                    _config = AppConfig.LoadNamed(profileName);
-            }))
-            {
-                dialog.ShowDialog(this);
-            }
-            LoadConfigurationList(_config.ProfileName);
-            UpdateActiveConfigurationLabel();
         }
 
         private void SaveCurrentProfileSilently()

@@ -146,7 +146,8 @@ namespace WelleVik
             LicenseStatus activationStatus = LicenseService.GetStatus(_config);
             if (!activationStatus.IsActivated && activationStatus.IsTrialExpired)
             {
-                MessageBox.Show(Localization.L("Il periodo di prova è terminato. Attiva il programma dalla scheda Attivazione per avviare nuovi backup."), Localization.L("Licenza scaduta"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (unattended) LogScheduledError(_config.ProfileName, new InvalidOperationException(Localization.L("Il periodo di prova è terminato. Attiva il programma dalla scheda Attivazione per avviare nuovi backup.")));
+                else MessageBox.Show(Localization.L("Il periodo di prova è terminato. Attiva il programma dalla scheda Attivazione per avviare nuovi backup."), Localization.L("Licenza scaduta"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -162,7 +163,7 @@ namespace WelleVik
                 config.Sources = inheritedSources;
                 // Le successioni ereditano solo i percorsi: tutte le fonti restano "Rimuovi dopo la successione",
                 // perché questa è la regola automatica del programma.
-                config.SourceItems = inheritedSources.Select(p => new BackupSource { Path = p, Mode = BackupSourceMode.RemoveAfterSuccession }).ToList();
+                config.SourceItems = inheritedSources.Select(p => new BackupSource { Path = p }).ToList();
             }
 
             NormalizeCloudLocalArchive(config);
@@ -173,17 +174,20 @@ namespace WelleVik
 
             if (config.ProprietaryArchive && config.EncryptionEnabled && config.EncryptIndividualFiles)
             {
-                MessageBox.Show(Localization.L("L'archivio proprietario .emmebackup usa un unico contenitore. Se abiliti la crittografia seleziona l'archivio unico, non la cifratura per singolo file."), Localization.L("Archivio ZalnoNia"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (unattended) LogScheduledError(config.ProfileName, new InvalidOperationException(Localization.L("L'archivio proprietario .emmebackup usa un unico contenitore. Se abiliti la crittografia seleziona l'archivio unico, non la cifratura per singolo file.")));
+                else MessageBox.Show(Localization.L("L'archivio proprietario .emmebackup usa un unico contenitore. Se abiliti la crittografia seleziona l'archivio unico, non la cifratura per singolo file."), Localization.L("Archivio ZalnoNia"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             if (config.EncryptionEnabled && encryptionPassword.Text != encryptionConfirm.Text)
             {
-                MessageBox.Show(Localization.L("Le password di crittografia non coincidono."), Localization.L("Crittografia"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (unattended) LogScheduledError(config.ProfileName, new InvalidOperationException(Localization.L("Le password di crittografia non coincidono.")));
+                else MessageBox.Show(Localization.L("Le password di crittografia non coincidono."), Localization.L("Crittografia"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             if (config.EncryptionEnabled && string.IsNullOrEmpty(encryptionPassword.Text))
             {
-                MessageBox.Show(Localization.L("Inserire una password di crittografia."), Localization.L("Crittografia"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (unattended) LogScheduledError(config.ProfileName, new InvalidOperationException(Localization.L("Inserire una password di crittografia.")));
+                else MessageBox.Show(Localization.L("Inserire una password di crittografia."), Localization.L("Crittografia"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -211,8 +215,9 @@ namespace WelleVik
             WriteLog("Versione programma: 2.91", false, config.FullLog);
             WriteLog("Avvio: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), false, config.FullLog);
             WriteLog("Backup avviato.", false, config.FullLog);
+            if (unattended) LogScheduledMessage(config.ProfileName, "Backup programmato avviato: " + _backupStartedAt.ToString("G"));
 
-            BufferedProgress<BackupProgress> bufferedProgress = new BufferedProgress<BackupProgress>(this, HandleBackupProgress);
+            BufferedProgress<BackupProgress> bufferedProgress = new BufferedProgress<BackupProgress>(this, ApplyBackupProgress);
             BackupEngine engine = new BackupEngine(delegate(string message, bool detail) { WriteLog(message, detail, config.FullLog); }, bufferedProgress);
             bool cloudArchiveOnly = config.ProprietaryArchive && config.Sources != null && config.Sources.Any(CloudSupport.IsCloudPath) && !CloudSupport.IsCloudPath(config.Destination);
             ProcessPriorityClass originalPriority = ProcessPriorityClass.Normal;
@@ -263,7 +268,7 @@ namespace WelleVik
                 {
                     WriteLog("Backup annullato dall'utente.", false, config.FullLog);
                     status.Text = Localization.L("Operazione annullata");
-                    if (_activityForm != null && !_activityForm.IsDisposed) _activityForm.Finish(true);
+                    if (_activityForm != null && !_activityForm.IsDisposed) _activityForm.Finish(true, null);
                     historyOutcome = "Interrotto";
                     historyErrorMessage = Localization.L("Backup interrotto dall'utente.");
                     balloonMessage = Localization.L("Backup interrotto.");
@@ -325,6 +330,7 @@ namespace WelleVik
                 catch { }
             }
 
+            if (unattended) LogScheduledMessage(config.ProfileName, "Backup programmato terminato. Esito tecnico: " + (historyOutcome ?? "n.d."));
             if (!string.IsNullOrEmpty(historyOutcome))
                 await SendBackupMailSafeAsync(config, historyOutcome, historyErrorMessage);
             if (!unattended && !string.IsNullOrEmpty(balloonMessage))

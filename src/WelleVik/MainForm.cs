@@ -72,24 +72,25 @@ namespace WelleVik
             if (_scheduledSignal == null && _activateSignal == null) return;
             _instanceSignalTimer = new Timer();
             _instanceSignalTimer.Interval = 400;
+            _instanceSignalTimer.Tick += ScheduledTimer_Tick;
             _instanceSignalTimer.Tick += async (s, e) =>
             {
                 try
                 {
                     if (_activateSignal != null && _activateSignal.WaitOne(0))
                     {
-                        RestoreFromTray();
+                        ShowMainWindowFromTray();
                         _activateSignal.Reset();
                     }
 
-                    if (_scheduledSignal != null && AutoStartScheduled && _scheduledSignal.WaitOne(0))
+                    if (_scheduledSignal != null && _autoStartScheduled && _scheduledSignal.WaitOne(0))
                     {
                         if (IsDisposed) return;
                         _scheduledSignal.Reset();
-                        ResetBackupUiState();
-                        CreateBackupButton.Enabled = false;
-                        bool wasStartupAutoProfile = AutoStartScheduled;
-                        await RunBackupAsync(openManagerWhenDone: false, singleExecution: true);
+                        SetRunning(false);
+                        startButton.Enabled = false;
+                        bool wasStartupAutoProfile = _autoStartScheduled;
+                        await StartBackupAsync(true);
                         if (Program.PendingRestart) { Close(); return; }
                         if (wasStartupAutoProfile)
                         {
@@ -405,108 +406,6 @@ namespace WelleVik
         {
             try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
             catch (Exception ex) { MessageBox.Show(Localization.L("Impossibile aprire il collegamento.\r\n") + ex.Message, "WelleVik", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        }
-
-        // ---- Controllo dell'eventuale aggiornamento all'avvio ----
-        private async Task CheckForUpdatesAsync()
-        {
-            Program.MainUpdateHandler = null;
-            Program.MainUpdateHandler = () => TestUpdateDownload(null, EventArgs.Empty);
-
-            try
-            {
-                bool beta = _config != null && _config.AcceptBetaUpdates;
-                Program.BackupUpdateChannel = beta ? "Beta/verifica" : "Stabile";
-                SetUpdateStatus(Localization.L("Aggiornamenti: controllo..."), Color.DimGray);
-
-                UpdateInfo info = await UpdateChecker.CheckAsync(beta).ConfigureAwait(true);
-                if (info != null && info.HasUpdate)
-                {
-                    string latest = info.LatestVersion == null ? "" : info.LatestVersion.ToString();
-                    string link = string.IsNullOrWhiteSpace(info.AssetUrl) ? info.BackupUrl : info.AssetUrl;
-                    if (string.IsNullOrWhiteSpace(link)) link = "https://www.backup-vendor.example/";
-                    string reason = info.Reason ?? "";
-
-                    string message;
-
-                    if (await UpdateChecker.HasVerifiedDownloadAsync(info).ConfigureAwait(true))
-                    {
-                        bool silent = AskSilentDefault() == System.Windows.Forms.DialogResult.Yes;
-                        string pickedUpdate = AskUpdateActionOnStartup(
-                            Localization.L("È disponibile l'aggiornamento al programma WelleVik\n") + latest + ".\n" +
-                            Localization.L("È già stato scaricato e verificato. Vuoi installarlo subito e avviare il backup con la versione aggiornata?"),
-                            false);
-                        if (pickedUpdate == Localization.L("Trasferisci all'esterno..."))
-                        {
-                            HandleExternalTransferFromStartup();
-                            return;
-                        }
-                        if (pickedUpdate == Localization.L("Installa aggiornamento ora"))
-                        {
-                            if (StartUpdateInstallerIfPossible(true, silent))
-                            {
-                                SetUpdateStatus(Localization.L("WelleVik.Update.exe avviato. Il programma si chiuderà."), Color.DarkOrange);
-                                await Task.Delay(100);
-                                Environment.Exit(67);
-                                return;
-                            }
-                        }
-                        else
-                        {
-                            StartUpdateFollowUpRunner(silent);
-                        }
-                        SetUpdateStatus(Localization.L("Aggiornamento ") + latest + Localization.L(" pronto: apri il manager per installare."), Color.DarkOrange);
-                        return;
-                    }
-                    else if (Program.SelfUpdateRunning)
-                    {
-                        SetUpdateStatus(Localization.L("Scarica e aggiorna in corso..."), Color.DarkOrange);
-                    }
-                    else if (UpdateChecker.StagedDownloadLikelyFetching(link))
-                    {
-                        SetUpdateStatus(Localization.L("Download in corso... scaricamento del pacchetto di aggiornamento"), Color.DarkOrange);
-                    }
-                    else
-                    {
-                        string pickedUpdate = AskUpdateActionOnStartup(
-                            Localization.L("È disponibile il nuovo programma WelleVik\n") + latest + ".\n" +
-                            Localization.L("Vuoi aggiornare ora? Il programma si scarica e si installa da solo, poi il backup parte con la versione aggiornata."),
-                            beta);
-                        if (pickedUpdate == Localization.L("Trasferisci all'esterno..."))
-                        {
-                            HandleExternalTransferFromStartup();
-                            return;
-                        }
-                        if (pickedUpdate == Localization.L("Scarica manualmente ora"))
-                        {
-                            OpenExternal(link);
-                            SetUpdateStatus(Localization.L("Aggiornamento ") + latest + Localization.L(" disponibile: scaricalo dal browser e installalo."), Color.DarkOrange);
-                            return;
-                        }
-                        UpdateManager updateForm = new UpdateManager { UpdateRoomMode = true };
-                        updateForm.SkipPreferencePromptOnce = pickedUpdate == Localization.L("Prima scarica manualmente");
-                        updateForm.StartPosition = FormStartPosition.CenterParent;
-                        updateForm.ShowDialog(this);
-                        if (!updateForm.UpdateReady && !Program.SelfUpdateRunning)
-                        {
-                            SetUpdateStatus(Localization.L("Aggiornamenti: 999 verifica: nessuna nuova versione, sei già su quella uffciale."), Color.Green);
-                        }
-                    }
-                    return;
-                }
-
-                if (_config != null && _config.CheckUpdates)
-                {
-                    SetUpdateStatus(Localization.L("Aggiornamenti: 999 verifica: nessuna nuova versione, sei già su quella uffciale."), Color.Green);
-                }
-                else if (!Program.BackupStartNotBefore.HasValue)
-                {
-                    SetUpdateStatus(Localization.L("Aggiornamenti: 999 verifica: disattivata (consigliato riattivare)."), Color.Green);
-                }
-            }
-            catch
-            {
-            }
         }
 
         private void StartUpdateBlink()

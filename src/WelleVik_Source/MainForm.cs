@@ -342,12 +342,6 @@ namespace WelleVik
             }
         }
 
-        protected override async void OnShown(EventArgs e)
-        {
-            base.OnShown(e);
-            await RefreshCloudStatusAsync();
-        }
-
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             if (_backupTask != null && !_backupTask.IsCompleted)

@@ -16,6 +16,7 @@ namespace WelleVik
             base.OnShown(e);
             if (!_autoStartScheduled)
             {
+                await RefreshCloudStatusAsync();
                 return;
             }
             Hide();
@@ -27,10 +28,10 @@ namespace WelleVik
             }
             else
             {
-                await RunScheduledProfileAsync(_startupScheduledOwnerProfile, _startupScheduledProfile);
+                await RunScheduledBackupAsync(_startupScheduledOwnerProfile, _startupScheduledProfile);
                 while (ScheduledRequestQueue.HasPending && ScheduledRequestQueue.TryDequeue(out var ownerProfile, out var profile))
                 {
-                    await RunScheduledProfileAsync(ownerProfile, profile);
+                    await RunScheduledBackupAsync(ownerProfile, profile);
                 }
             }
             Close();
