@@ -65,7 +65,7 @@ namespace WelleVik
             }
         }
 
-        private static byte[] BuildMessage(string fromAddress, string fromName, IList<string> recipients, string subject, string body, string attachmentPath)
+        internal static byte[] BuildMessage(string fromAddress, string fromName, IList<string> recipients, string subject, string body, string attachmentPath)
         {
             StringBuilder m = new StringBuilder();
             string fromDisplay = string.IsNullOrWhiteSpace(fromName) || fromName == fromAddress ? "<" + fromAddress + ">" : EncodeWord(fromName) + " <" + fromAddress + ">";
