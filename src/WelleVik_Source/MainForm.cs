@@ -255,8 +255,9 @@ namespace WelleVik
                                     else if (isEmmebackupExt)
                                     {
                                         // Formato custom non crittografato oppure legacy con magic EECR1.
-                                        using (var session = ProprietaryBackupService.OpenLegacyEncrypted(
-                                                captureFile, capturePassword, token, progress))
+                                        using (var session = legacyMagic
+                                                ? ProprietaryBackupService.OpenLegacyEncrypted(captureFile, capturePassword, token, progress)
+                                                : ProprietaryBackupService.Open(captureFile, capturePassword, token, progress))
                                         {
                                             var entries = session.Entries.ToList();
                                             long total = 0;
