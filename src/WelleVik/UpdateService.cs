@@ -8,7 +8,7 @@ namespace WelleVik
 {
     internal static class UpdateService
     {
-        public const string ManifestUrl = "https://www.vendor.example/software/latest-version.txt";
+        public static string ManifestUrl => Environment.GetEnvironmentVariable("WELLEVIK_UPDATE_MANIFEST_URL") ?? "https://www.vendor.example/software/latest-version.txt";
         public const string FallbackDownloadPageUrl = "https://www.vendor.example/";
 
         public static UpdateCheckResult Check()
