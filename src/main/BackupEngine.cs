@@ -1003,7 +1003,7 @@ namespace WelleVik
 
                 string previous;
                 if (roots.TryGetValue(root, out previous) && !string.Equals(previous, source, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException(Localization.L("Le sorgenti '") + previous + Localization.L("") + source + Localization.L("' avrebbero lo stesso nome radice '") + root + Localization.L("' dentro l'archivio. Rinominare una delle cartelle o creare due backup distinti."));
+                    throw new InvalidOperationException(Localization.L("Le sorgenti '") + previous + Localization.L("' e '") + source + Localization.L("' avrebbero lo stesso nome radice '") + root + Localization.L("' dentro l'archivio. Rinominare una delle cartelle o creare due backup distinti."));
                 roots[root] = source;
             }
         }
@@ -1716,7 +1716,7 @@ namespace WelleVik
                 string previousSource;
                 if (occupied.TryGetValue(destination, out previousSource) && !string.Equals(previousSource, source, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new InvalidOperationException(Localization.L("CONFLITTO DESTINAZIONE: le sorgenti '") + previousSource + Localization.L("") + source + Localization.L("' verrebbero salvate entrambe in '") + destination + Localization.L("'. Rinominare una cartella sorgente o usare una destinazione separata per evitare sovrascritture silenziose."));
+                    throw new InvalidOperationException(Localization.L("CONFLITTO DESTINAZIONE: le sorgenti '") + previousSource + Localization.L("' e '") + source + Localization.L("' verrebbero salvate entrambe in '") + destination + Localization.L("'. Rinominare una cartella sorgente o usare una destinazione separata per evitare sovrascritture silenziose."));
                 }
                 occupied[destination] = source;
             }
