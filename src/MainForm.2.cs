@@ -36,7 +36,7 @@ namespace WelleVik
             foreach (string remote in new List<string>(cloudStatusLabels.Keys))
             {
                 bool remoteConfigured;
-                remoteConfigured = await Task.Run<bool>(delegate() { return RcloneTools.RemoteExists(remote); });
+                remoteConfigured = await Task.Run<bool>(delegate() { return CloudSupport.IsRemoteConfigured(rclone, remote); });
                 if (!remoteConfigured)
                 {
                     SetRemoteVerified(remote, false);
@@ -47,7 +47,7 @@ namespace WelleVik
                 SetRemoteState(remote, IsRemoteVerified(remote) ? CloudRemoteState.Verified : CloudRemoteState.Checking, Localization.L("controllo in corso..."));
                 try
                 {
-                    await Task.Run(delegate() { RcloneTools.CheckRemoteConnection(remote); });
+                    await Task.Run(delegate() { CloudSupport.TestRemoteConnection(rclone, remote); });
                     SetRemoteVerified(remote, true);
                     SetRemoteState(remote, CloudRemoteState.Verified, null);
                     verified++;

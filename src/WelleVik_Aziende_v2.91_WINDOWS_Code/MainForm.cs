@@ -359,14 +359,18 @@ namespace WelleVik
                 string rclone = CurrentRclonePathRequired();
                 if (CloudSupport.IsSynologyProvider(provider))
                 {
-                    using (var dialog = new SynologyConnectionForm(_config.LastSynologyHost, _config.LastSynologyUser, Localization.L("Synology Drive")))
+                    using (var dialog = new SynologyWebDavForm(_config))
                     {
                         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                        _config.LastSynologyHost = dialog.Host;
-                        _config.LastSynologyUser = dialog.Username;
+                        _config.SynologyServerAddress = dialog.ServerAddress;
+                        _config.SynologyUsername = dialog.UserName;
+                        _config.SynologyConnectionMode = dialog.ConnectionMode;
+                        _config.SynologyProtocol = dialog.Protocol;
+                        _config.SynologyPort = dialog.Port;
+                        _config.SynologyAcceptUntrustedCertificate = dialog.AcceptUntrustedCertificate;
                         _config.Save();
                         SetCloudBusy(true, Localization.L("Creazione connessione via WebDAV in corso..."));
-                        await CloudSupport.ConfigureSynologyWebDavAsync(rclone, remote, dialog.Host, dialog.Username, dialog.Password, true);
+                        await CloudSupport.ConfigureSynologyWebDavAsync(rclone, remote, dialog.ServerUrl, dialog.UserName, dialog.Password, dialog.AcceptUntrustedCertificate);
                         SetRemoteVerified(remote, true);
                         MessageBox.Show(this, string.Format(Localization.L("Connessione Synology Drive \"{0}\" creata correttamente."), remote), Localization.L("Collegamento riuscito"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                         await RefreshCloudStatusAsync();
@@ -583,7 +587,7 @@ namespace WelleVik
             return path;
         }
 
-        private void SetCloudBusy(bool busy, string text)
+        private void SetCloudBusy(bool busy, string text = null)
         {
             if (cloudGlobalStatus != null && !string.IsNullOrWhiteSpace(text)) cloudGlobalStatus.Text = text;
             foreach (Button button in cloudConnectButtons.Values) button.Enabled = !busy;

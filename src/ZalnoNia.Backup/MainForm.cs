@@ -41,7 +41,9 @@ namespace WelleVik
             NotConfigured = 0,
             Configured = 1,
             Verified = 2,
-            Unreachable = 3
+            Unreachable = 3,
+            Checking = Configured,
+            Disconnected = NotConfigured
         }
     }
 }

@@ -18,7 +18,7 @@ namespace WelleVik
             try
             {
                 SetCloudBusy(true, Localization.L("Installazione di rclone in corso..."));
-                string path = await Task.Run(() => InstallRclone());
+                string path = await Task.Run(() => InstallOrUpdateRcloneWithStatus());
                 cloudRclonePath.Text = path;
                 _config.RclonePath = path;
                 _config.Save();
