@@ -68,7 +68,7 @@ namespace WelleVik
         }
         private Control CreateMailPanel()
         {
-            TableLayoutPanel page=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=3,ColumnCount=1,AutoScroll=true,Padding=new Padding(4)}; page.RowStyles.Add(new RowStyle(SizeType.Absolute,180)); page.RowStyles.Add(new RowStyle(SizeType.Absolute,210)); page.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+            TableLayoutPanel page=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=3,ColumnCount=1,AutoScroll=true,Padding=new Padding(4)}; page.RowStyles.Add(new RowStyle(SizeType.Absolute,160)); page.RowStyles.Add(new RowStyle(SizeType.Absolute,140)); page.RowStyles.Add(new RowStyle(SizeType.Percent,100));
             GroupBox result=new GroupBox{Text=Localization.L("Invio del risultato del backup"),Dock=DockStyle.Fill,Padding=new Padding(12)};
             mailEnabled=new CheckBox{Text=Localization.L("ABILITA INVIO EMAIL AL TERMINE DEL BACKUP"),Location=new Point(18,26),AutoSize=true,Font=new Font("Segoe UI",9F,FontStyle.Bold)};
             Panel when=new Panel{Location=new Point(18,56),Size=new Size(300,110)}; Panel content=new Panel{Location=new Point(330,56),Size=new Size(280,80)}; Panel where=new Panel{Location=new Point(620,56),Size=new Size(300,80)};
@@ -122,6 +122,7 @@ namespace WelleVik
             scheduleFrequency=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Dock=DockStyle.Fill}; scheduleFrequency.Items.AddRange(new object[]{Localization.L("Giornaliera"),Localization.L("Settimanale"),Localization.L("Esecuzione singola")});
             scheduleTimes=new TextBox{Dock=DockStyle.Fill};
             scheduleDays=new CheckedListBox{Dock=DockStyle.Fill,CheckOnClick=true,MultiColumn=true,ColumnWidth=95,Height=62}; scheduleDays.Items.AddRange(new object[]{Localization.L("Lunedì"),Localization.L("Martedì"),Localization.L("Mercoledì"),Localization.L("Giovedì"),Localization.L("Venerdì"),Localization.L("Sabato"),Localization.L("Domenica")});
+            scheduleDays.MinimumSize=new Size(300,62); // con larghezza nulla Mono calcola un indice negativo nelle colonne multiple
             grid.Controls.Add(scheduleEnabled,0,0); grid.SetColumnSpan(scheduleEnabled,4);
             grid.Controls.Add(new Label{Text=Localization.L("Profilo pianificato"),AutoSize=true,Anchor=AnchorStyles.Left},0,1);
             Label activeProfile=new Label{Text=Localization.L("Questo profilo (sorgenti e destinazione indipendenti)"),AutoSize=true,ForeColor=Blue,Anchor=AnchorStyles.Left}; grid.Controls.Add(activeProfile,1,1); grid.SetColumnSpan(activeProfile,3); scheduleProfile.Visible=false;
