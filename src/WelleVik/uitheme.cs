@@ -68,7 +68,7 @@ namespace WelleVik
 
             button.FlatStyle = FlatStyle.Flat;
             button.FlatAppearance.BorderSize = 0;
-            button.FlatAppearance.BorderColor = Color.Transparent;
+            button.FlatAppearance.BorderColor = Color.Empty;
             button.Cursor = Cursors.Hand;
             button.TextAlign = ContentAlignment.MiddleCenter;
             button.Padding = Padding.Empty;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -303,23 +304,27 @@ namespace WelleVik.Tests
             string archive = Path.Combine(_root, "Backup_view.emmebackup");
             ProprietaryBackupService.CreateDirect(archive, Config(false), "", null, WriteFolders);
             // Come WindowsArchiveExplorer.Open, ma non modale: l'archivio si carica all'evento Shown.
-            using (var form = new TalrovelBackupExplorerForm(archive))
+            UiThread.Run(seen =>
             {
-                form.Show();
-                var tree = (TreeView)typeof(TalrovelBackupExplorerForm).GetField("_tree", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                var list = (ListView)typeof(TalrovelBackupExplorerForm).GetField("_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                var deadline = DateTime.UtcNow.AddSeconds(15);
-                while (tree.Nodes.Count == 0 && DateTime.UtcNow < deadline)
+                using (var form = new TalrovelBackupExplorerForm(archive))
                 {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
+                    form.Show();
+                    var tree = (TreeView)typeof(TalrovelBackupExplorerForm).GetField("_tree", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    var list = (ListView)typeof(TalrovelBackupExplorerForm).GetField("_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    var deadline = DateTime.UtcNow.AddSeconds(15);
+                    while (tree.Nodes.Count == 0 && DateTime.UtcNow < deadline)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(20);
+                    }
+                    Assert.Equal(new[] { "Documenti", "Foto" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    Assert.Equal(new[] { "Documenti", "Foto" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+                    tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                    Assert.Equal(new[] { "sub", "nota.txt" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+                    form.Close();
                 }
-                Assert.Equal(new[] { "Documenti", "Foto" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
-                Assert.Equal(new[] { "Documenti", "Foto" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
-                tree.SelectedNode = tree.Nodes[0].Nodes[0];
-                Assert.Equal(new[] { "sub", "nota.txt" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
-                form.Close();
-            }
+                return Task.FromResult(0);
+            });
         }
     }
 }

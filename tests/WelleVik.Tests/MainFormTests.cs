@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -41,58 +40,20 @@ namespace WelleVik.Tests
             target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
-        private static List<string> OnUiThread(Action<Action, List<string>> run)
-        {
-            List<string> seen = new List<string>();
-            Exception failure = null;
-            Thread thread = new Thread(() =>
-            {
-                try
-                {
-                    using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 200 })
-                    {
-                        closer.Tick += (s, e) =>
-                        {
-                            foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm || f is BackupActivityForm)).ToList())
-                            {
-                                seen.Add(open.GetType().Name + ":" + open.Text);
-                                open.Close();
-                            }
-                        };
-                        run(closer.Start, seen);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    failure = ex;
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "La finestra non si è chiusa.");
-            if (failure != null) throw new Exception("Errore nel thread dell'interfaccia", failure);
-            return seen;
-        }
-
         private static List<string> WithMainForm(Func<MainForm, List<string>, Task> body)
         {
-            Exception failure = null;
-            List<string> seen = OnUiThread((startCloser, messages) =>
+            return UiThread.Run(async seen =>
             {
                 using (MainForm form = new MainForm())
                 {
-                    form.Shown += async (s, e) =>
-                    {
-                        startCloser();
-                        try { await body(form, messages); }
-                        catch (Exception ex) { failure = ex; }
-                        form.Close();
-                    };
-                    Application.Run(form);
+                    TaskCompletionSource<bool> shown = new TaskCompletionSource<bool>();
+                    form.Shown += (s, e) => shown.TrySetResult(true);
+                    form.Show();
+                    await shown.Task;
+                    try { await body(form, seen); }
+                    finally { form.Close(); }
                 }
             });
-            if (failure != null) throw new Exception("Errore nella finestra principale", failure);
-            return seen;
         }
 
         [Fact]
@@ -213,10 +174,10 @@ namespace WelleVik.Tests
             string archive = Path.Combine(_temp, "Backup_20260101_1200.emmebackup");
             ProprietaryBackupService.CreateDirect(archive, new AppConfig(), string.Empty, new Dictionary<string, string>(),
                 zip => { using (StreamWriter writer = new StreamWriter(zip.CreateEntry("nota.txt").Open())) writer.Write("quattro"); });
-            List<string> seen = OnUiThread((startCloser, messages) =>
+            List<string> seen = UiThread.Run(messages =>
             {
-                startCloser();
                 Program.Main(new[] { archive });
+                return Task.FromResult(0);
             });
             Assert.Equal(new[] { "MessageBoxForm:WelleVik" }, seen.Distinct().ToArray());
         }
