@@ -53,7 +53,10 @@ namespace WelleVik
             }
             if (PendingRestart)
             {
-                try { Process.Start(Application.ExecutablePath); } catch (Exception ex) { WriteStartupDiagnostic("Riavvio", ex); }
+                // Sotto Mono l'eseguibile si avvia tramite mono.
+                bool mono = Type.GetType("Mono.Runtime") != null;
+                try { Process.Start(mono ? "mono" : Application.ExecutablePath, mono ? "\"" + Application.ExecutablePath + "\"" : string.Empty); }
+                catch (Exception ex) { WriteStartupDiagnostic("Riavvio", ex); }
             }
         }
 
