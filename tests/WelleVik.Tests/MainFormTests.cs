@@ -14,15 +14,11 @@ namespace WelleVik.Tests
     // La finestra principale come la crea Program, sotto Xvfb; i messaggi modali vengono chiusi come farebbe l'utente.
     public class MainFormTests : IDisposable
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(MainFormTests).Assembly.CodeBase).LocalPath), "../../../../.."));
         private readonly string _temp = Path.Combine(Path.GetTempPath(), "wv_form_" + Guid.NewGuid().ToString("N"));
 
         public MainFormTests()
         {
-            Directory.CreateDirectory(_temp);
-            string path = Environment.GetEnvironmentVariable("PATH");
-            if (!path.StartsWith(Path.Combine(Root, "stubs"))) Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + path);
-            Environment.SetEnvironmentVariable("SCHTASKS_FILE", Path.Combine(_temp, "tasks.tsv"));
+            ScheduleLicenseTests.UseSchtasksStandIn(_temp);
         }
 
         public void Dispose()

@@ -18,11 +18,16 @@ namespace WelleVik.Tests
 
         public ScheduleLicenseTests()
         {
-            Directory.CreateDirectory(_temp);
-            // Il sostituto di schtasks (stubs/) sul PATH, con il suo file nella cartella del test.
+            UseSchtasksStandIn(_temp);
+        }
+
+        // Il sostituto di schtasks (stubs/) sul PATH, con il suo file nella cartella del test.
+        internal static void UseSchtasksStandIn(string folder)
+        {
+            Directory.CreateDirectory(folder);
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(Path.Combine(Root, "stubs"))) Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + path);
-            Environment.SetEnvironmentVariable("SCHTASKS_FILE", Path.Combine(_temp, "tasks.tsv"));
+            Environment.SetEnvironmentVariable("SCHTASKS_FILE", Path.Combine(folder, "tasks.tsv"));
         }
 
         public void Dispose()
