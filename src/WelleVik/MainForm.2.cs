@@ -23,7 +23,7 @@ namespace WelleVik
             stopButton.Enabled = false;
             save.Click += (s, e) => SaveNamedConfiguration();
             profiles.Click += (s, e) => OpenBackupProfiles();
-            startButton.Click += async (s, e) => await StartBackupAsync();
+            startButton.Click += (s, e) => RunScheduledBackupFromTray();
             reportButton.Click += (s, e) => ShowActivityRegister();
             logButton.Click += (s, e) => ShowCurrentLog();
             stopButton.Click += (s, e) => StopBackup();
@@ -92,7 +92,7 @@ namespace WelleVik
             var exitItem = new ToolStripMenuItem(Localization.L("Esci completamente"));
             openItem.Click += delegate { ShowMainWindowFromTray(); };
             activityTrayItem.Click += delegate { ShowBackupActivityFromTray(); };
-            runNow.Click += async delegate { await StartBackupAsync(); };
+            runNow.Click += delegate { RunScheduledBackupFromTray(); };
             exitItem.Click += delegate { Close(); };
             scheduleTrayMenu.Items.Add(openItem);
             scheduleTrayMenu.Items.Add(activityTrayItem);

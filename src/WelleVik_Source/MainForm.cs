@@ -105,9 +105,9 @@ namespace WelleVik
             // 5) Riepilogo finale (righe che iniziano con RIEPILOGO BACKUP
             //    oppure con "  File saltati per errore" oppure "  Cartelle non leggibili")
             if (trimmed.StartsWith("RIEPILOGO BACKUP", StringComparison.OrdinalIgnoreCase) ||
-                trimmed.StartsWith("  File saltati per errore", StringComparison.OrdinalIgnoreCase) ||
-                trimmed.StartsWith("  Cartelle non leggibili", StringComparison.OrdinalIgnoreCase) ||
-                trimmed.StartsWith("  File mancanti", StringComparison.OrdinalIgnoreCase))
+                trimmed.StartsWith("File saltati per errore", StringComparison.OrdinalIgnoreCase) ||
+                trimmed.StartsWith("Cartelle non leggibili", StringComparison.OrdinalIgnoreCase) ||
+                trimmed.StartsWith("File mancanti", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

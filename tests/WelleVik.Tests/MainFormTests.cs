@@ -128,7 +128,15 @@ namespace WelleVik.Tests
                 Field<TextBox>(form, "destination").Text = destination;
                 foreach (string name in new[] { "mirror", "proprietaryArchive", "encryptionEnabled", "retentionEnabled", "mailEnabled" }) Field<CheckBox>(form, name).Checked = false;
                 Field<Button>(form, "startButton").PerformClick();
+                BackupActivityForm activity = Field<BackupActivityForm>(form, "_activityForm");
+                Field<Button>(activity, "_hide").PerformClick();
+                Assert.False(activity.Visible);
+                Field<Button>(form, "startButton").PerformClick();
+                Assert.True(activity.Visible, "MOSTRA BACKUP IN CORSO non riapre la finestra attività.");
                 for (int i = 0; i < 300 && !messages.Any(m => m.EndsWith(":WelleVik")); i++) await Task.Delay(200);
+                RichTextBox log = Field<RichTextBox>(activity, "_log");
+                for (int i = 0; i < 50 && !log.Text.Contains("File saltati per errore"); i++) await Task.Delay(100);
+                Assert.Contains("File saltati per errore", log.Text);
             });
             Assert.Contains("MessageBoxForm:WelleVik", seen);
             string[] copied = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Select(Path.GetFileName).ToArray();
