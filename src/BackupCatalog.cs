@@ -20,6 +20,7 @@ namespace WelleVik
             lock (Sync)
             {
                 Dictionary<string, string> map = Load();
+                if (map == null) return;
                 map[Normalize(path)] = familyId.Trim();
                 Save(map);
             }
@@ -32,7 +33,7 @@ namespace WelleVik
             lock (Sync)
             {
                 Dictionary<string, string> map = Load();
-                return map.TryGetValue(Normalize(path), out familyId);
+                return map != null && map.TryGetValue(Normalize(path), out familyId);
             }
         }
 
@@ -42,7 +43,7 @@ namespace WelleVik
             lock (Sync)
             {
                 Dictionary<string, string> map = Load();
-                if (map.Remove(Normalize(path))) Save(map);
+                if (map != null && map.Remove(Normalize(path))) Save(map);
             }
         }
 
@@ -71,6 +72,8 @@ namespace WelleVik
             }
             catch
             {
+                // Catalogo illeggibile o bloccato: null, perché un salvataggio non lo sovrascriva vuoto.
+                return null;
             }
             return map;
         }

@@ -9,6 +9,7 @@ namespace WelleVik
     internal sealed class BackupProfilesForm : Form
     {
         private readonly DataGridView grid;
+        private readonly string activeProfile;
 
         public BackupProfilesAction SelectedAction { get; private set; }
         public string SelectedProfile { get; private set; }
@@ -100,6 +101,7 @@ namespace WelleVik
             actions.Controls.Add(close, 5, 0);
             root.Controls.Add(actions, 0, 3);
 
+            this.activeProfile = activeProfile;
             RefreshRows(activeProfile);
         }
 
@@ -131,7 +133,7 @@ namespace WelleVik
                     grid.Rows[index].Tag = name;
                     if (string.Equals(name, activeProfile, StringComparison.OrdinalIgnoreCase))
                     {
-                        grid.Rows[index].DefaultCellStyle.Font = new Font(grid.Font, FontStyle.Bold);
+                        grid.Rows[index].DefaultCellStyle = new DataGridViewCellStyle { Font = new Font(grid.Font, FontStyle.Bold) };
                         grid.Rows[index].Cells[0].Value = name + Localization.L("  [IN USO]");
                     }
                 }
@@ -192,7 +194,7 @@ namespace WelleVik
                 source.LastRunUtc = string.Empty;
                 source.LastRunResult = string.Empty;
                 source.SaveNamed(name);
-                RefreshRows(null);
+                RefreshRows(activeProfile);
             }
         }
 
@@ -206,7 +208,7 @@ namespace WelleVik
             {
                 ScheduleService.RemoveProfileTasks(selected);
                 AppConfig.DeleteNamed(selected);
-                RefreshRows(null);
+                RefreshRows(activeProfile);
             }
             catch (Exception ex)
             {

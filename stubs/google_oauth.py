@@ -2,16 +2,17 @@
 """Stand-in for Google sign-in (OAuth 2.0) and Gmail sending, for GmailOAuthService and MailService.
 
 Not Google: a plain local HTTP server with the paths the program calls:
-  GET  /o/oauth2/v2/auth                  consent page: redirects at once to redirect_uri with a code
+  GET  /o/oauth2/v2/auth                  consent page: redirects at once to redirect_uri with a code and the state
                                           (a plain HTTP GET is enough, no browser needed)
-  POST /token                             authorization_code -> access/refresh/id token; refresh_token -> access token
+  POST /token                             authorization_code (+ PKCE code_verifier, S256) -> access/refresh/id token;
+                                          refresh_token -> access token
   POST /revoke                            revokes a refresh token and its access tokens
   POST /gmail/v1/users/me/messages/send   {"raw": base64url message} -> writes <dir>/<id>.eml
 Tokens live in memory. Start:
   python3 stubs/google_oauth.py --port 8790 --dir /tmp/gmail-sent [--account utente@gmail.com]
   export WELLEVIK_GOOGLE_OAUTH="http://127.0.0.1:8790 <client id>"
 """
-import argparse, base64, json, os, secrets, urllib.parse
+import argparse, base64, hashlib, json, os, secrets, urllib.parse
 from http.server import HTTPServer, BaseHTTPRequestHandler
 
 codes, refresh_tokens, access_tokens = {}, {}, {}
@@ -46,7 +47,8 @@ class Handler(BaseHTTPRequestHandler):
         code = secrets.token_urlsafe(16)
         codes[code] = dict(q)
         sep = "&" if "?" in redirect else "?"
-        self.reply(302, None, [("Location", redirect + sep + urllib.parse.urlencode({"code": code}))])
+        back = {"code": code, "state": q["state"]} if "state" in q else {"code": code}
+        self.reply(302, None, [("Location", redirect + sep + urllib.parse.urlencode(back))])
 
     def do_POST(self):
         raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
@@ -71,6 +73,8 @@ class Handler(BaseHTTPRequestHandler):
         if grant == "authorization_code":
             req = codes.pop(form.get("code", ""), None)
             if req is None or req["client_id"] != form.get("client_id") or req["redirect_uri"] != form.get("redirect_uri"):
+                return self.reply(400, {"error": "invalid_grant"})
+            if "code_challenge" in req and (req.get("code_challenge_method") != "S256" or req["code_challenge"] != b64url(hashlib.sha256(form.get("code_verifier", "").encode()).digest())):
                 return self.reply(400, {"error": "invalid_grant"})
             refresh = secrets.token_urlsafe(24)
             refresh_tokens[refresh] = req["client_id"]

@@ -242,6 +242,8 @@ namespace WelleVik
             }
             catch
             {
+                // Le impostazioni illeggibili restano in config.xml.bak: il prossimo salvataggio riscrive config.xml.
+                try { File.Copy(ConfigPath, ConfigPath + ".bak", true); } catch { }
                 return new AppConfig();
             }
         }

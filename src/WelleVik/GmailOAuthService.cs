@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -40,13 +41,19 @@ namespace WelleVik
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string redirectUri = "http://127.0.0.1:" + port + "/";
+            // state e PKCE (RFC 7636): vale solo il codice della richiesta aperta qui, scambiabile solo con il verifier.
+            byte[] secret = new byte[32], nonce = new byte[16];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(secret); random.GetBytes(nonce); }
+            string verifier = UrlBase64(secret), state = UrlBase64(nonce), challenge;
+            using (SHA256 sha = SHA256.Create()) challenge = UrlBase64(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
 
             using (HttpListener listener = new HttpListener())
             {
                 listener.Prefixes.Add(redirectUri);
                 listener.Start();
                 string url = Url(AuthUrl) + "?client_id=" + Uri.EscapeDataString(setting[1]) + "&redirect_uri=" + Uri.EscapeDataString(redirectUri) +
-                    "&response_type=code&scope=" + Uri.EscapeDataString(Scope) + "&access_type=offline&prompt=consent";
+                    "&response_type=code&scope=" + Uri.EscapeDataString(Scope) + "&access_type=offline&prompt=consent" +
+                    "&state=" + state + "&code_challenge=" + challenge + "&code_challenge_method=S256";
                 try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
                 catch
                 {
@@ -59,7 +66,7 @@ namespace WelleVik
                     throw new TimeoutException(Localization.L("Tempo scaduto: autorizzazione Gmail non completata."));
                 HttpListenerContext context = pending.Result;
                 string error = context.Request.QueryString["error"];
-                string code = context.Request.QueryString["code"];
+                string code = context.Request.QueryString["state"] == state ? context.Request.QueryString["code"] : null;
                 byte[] page = Encoding.UTF8.GetBytes("<html><head><meta charset=\"utf-8\"></head><body><h2>" + Localization.L("Autorizzazione completata") +
                     "</h2><p>" + Localization.L("Puoi chiudere questa finestra e tornare a WelleVik.") + "</p></body></html>");
                 context.Response.ContentType = "text/html; charset=utf-8";
@@ -72,7 +79,7 @@ namespace WelleVik
 
                 Dictionary<string, object> tokens = PostForm(TokenUrl, new NameValueCollection
                 {
-                    { "code", code }, { "redirect_uri", redirectUri }, { "grant_type", "authorization_code" }
+                    { "code", code }, { "code_verifier", verifier }, { "redirect_uri", redirectUri }, { "grant_type", "authorization_code" }
                 });
                 string refreshToken = Field(tokens, "refresh_token");
                 if (string.IsNullOrEmpty(refreshToken))
@@ -153,6 +160,11 @@ namespace WelleVik
         {
             object value;
             return values.TryGetValue(name, out value) ? value as string : null;
+        }
+
+        private static string UrlBase64(byte[] data)
+        {
+            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         // L'e-mail dell'account sta nel payload (Base64 URL) dell'id_token.

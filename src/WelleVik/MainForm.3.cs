@@ -233,15 +233,16 @@ namespace WelleVik
             }
             catch { }
 
+            string destinationSecret = destinationPassword.Text, encryptionSecret = encryptionPassword.Text;
             _backupTask = Task.Run(delegate
             {
                 if (config.Sources != null && config.Sources.Any(CloudSupport.IsCloudPath) && !CloudSupport.IsCloudPath(config.Destination) && !config.ProprietaryArchive)
                     throw new InvalidOperationException(Localization.L("Errore interno: modalità archivio cloud non inizializzata."));
 
                 if (cloudArchiveOnly)
-                    engine.RunCloudArchiveOnly(config, encryptionPassword.Text, _cts.Token);
+                    engine.RunCloudArchiveOnly(config, encryptionSecret, _cts.Token);
                 else
-                    engine.Run(config, string.Empty, destinationPassword.Text, encryptionPassword.Text, _cts.Token);
+                    engine.Run(config, string.Empty, destinationSecret, encryptionSecret, _cts.Token);
             });
 
             string historyOutcome = null;

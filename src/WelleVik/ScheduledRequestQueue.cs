@@ -62,9 +62,10 @@ namespace WelleVik
                 {
                     stream.Lock(0, 1);
                 }
-                catch (IOException) when (attempt < 200)
+                catch (IOException)
                 {
                     stream.Dispose();
+                    if (attempt >= 200) throw;
                     Thread.Sleep(25);
                     continue;
                 }

@@ -16,6 +16,7 @@ namespace WelleVik
         private readonly DataGridView grid;
         private readonly Color Blue = Color.FromArgb(0, 113, 189);
         private readonly Color Orange = Color.FromArgb(244, 135, 29);
+        private Font resultFont;
         public ActivityRegisterForm()
         {
             Text = Localization.L("Registro attività backup");
@@ -69,9 +70,10 @@ namespace WelleVik
         private void ApplyResultStyle(DataGridViewRow row, string result)
         {
             string r = (result ?? string.Empty).ToUpperInvariant();
-            if (r == "OK") { row.Cells["Result"].Style.ForeColor = Color.Green; row.Cells["Result"].Style.Font = new Font(grid.Font, FontStyle.Bold); }
-            else if (r == "ERRORE") { row.Cells["Result"].Style.ForeColor = Color.Firebrick; row.Cells["Result"].Style.Font = new Font(grid.Font, FontStyle.Bold); }
-            else { row.Cells["Result"].Style.ForeColor = Orange; row.Cells["Result"].Style.Font = new Font(grid.Font, FontStyle.Bold); }
+            Font bold = resultFont ?? (resultFont = new Font(grid.Font, FontStyle.Bold));
+            if (r == "OK") { row.Cells["Result"].Style.ForeColor = Color.Green; row.Cells["Result"].Style.Font = bold; }
+            else if (r == "ERRORE") { row.Cells["Result"].Style.ForeColor = Color.Firebrick; row.Cells["Result"].Style.Font = bold; }
+            else { row.Cells["Result"].Style.ForeColor = Orange; row.Cells["Result"].Style.Font = bold; }
         }
         private static string FormatDuration(int seconds)
         {

@@ -27,7 +27,7 @@ namespace WelleVik
         public string UserName { get { return userBox.Text.Trim(); } }
         public string Password { get { return passwordBox.Text; } }
         public bool AcceptUntrustedCertificate { get { return untrustedBox.Enabled && untrustedBox.Checked; } }
-        public string ServerUrl { get { return Protocol.ToLowerInvariant() + "://" + ServerAddress + ":" + Port + "/"; } }
+        public string ServerUrl { get { return Protocol.ToLowerInvariant() + "://" + (Uri.CheckHostName(ServerAddress) == UriHostNameType.IPv6 ? "[" + ServerAddress + "]" : ServerAddress) + ":" + Port + "/"; } }
 
         public SynologyWebDavForm(AppConfig config)
         {

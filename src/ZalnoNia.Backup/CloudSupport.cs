@@ -474,7 +474,8 @@ namespace WelleVik
 
         private static void RunConnection(Action<CancellationToken> work)
         {
-            var cancel = connectionCancel = new CancellationTokenSource();
+            // Il token di BeginCloudConnectionAttempt resta valido: un annullamento gia chiesto non si perde.
+            var cancel = connectionCancel ?? (connectionCancel = new CancellationTokenSource());
             using (var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(10)))
             using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancel.Token, timeout.Token))
             {
@@ -487,6 +488,7 @@ namespace WelleVik
                 {
                     throw new OperationCanceledException(Localization.L("Collegamento cloud annullato dall'utente."));
                 }
+                finally { if (connectionCancel == cancel) connectionCancel = null; }
             }
         }
 

@@ -71,7 +71,8 @@ namespace WelleVik
                 throw new FileNotFoundException(Localization.L("rclone non e installato o selezionato. Aprire la scheda Cloud."));
             }
             _log("Validazione completata.", true);
-            RunCloudProprietaryBackup(config, rclone, encryptionPassword, token);
+            using (new NetworkConnection(config.Destination, config.DestinationUsername, CredentialProtector.Unprotect(config.DestinationPasswordProtected)))
+                RunCloudProprietaryBackup(config, rclone, encryptionPassword, token);
         }
 
         public void Run(AppConfig config, string sourcePassword, string destinationPassword, string encryptionPassword, CancellationToken token)
@@ -89,28 +90,6 @@ namespace WelleVik
             _log("Validazione completata.", true);
 
             bool anyCloud = config.Sources.Any(CloudSupport.IsCloudPath) || CloudSupport.IsCloudPath(config.Destination);
-            if (anyCloud)
-            {
-                if (config.ProprietaryArchive)
-                {
-                    // Archivio ZalnoNia richiesto: la destinazione è creata localmente e le sorgenti
-                    // cloud sono prelevate temporaneamente con rclone prima della chiusura del file.
-                    string archiveRclone = CloudSupport.ResolveRclonePath(config);
-                    if (string.IsNullOrWhiteSpace(archiveRclone))
-                    {
-                        throw new System.IO.FileNotFoundException(Localization.L("rclone non è installato o selezionato. Aprire la scheda Cloud."));
-                    }
-                    if (CloudSupport.IsCloudPath(config.Destination))
-                    {
-                        throw new InvalidOperationException(Localization.L("L'archivio proprietario .emmebackup deve essere creato su una destinazione locale o NAS."));
-                    }
-                    RunCloudProprietaryBackup(config, archiveRclone, encryptionPassword, token);
-                    return;
-                }
-                RunCloudBackup(config, encryptionPassword, token);
-                return;
-            }
-
             var createdConnections = new List<NetworkConnection>();
             try
             {
@@ -153,6 +132,27 @@ namespace WelleVik
                 _log("CONNESSIONE DESTINAZIONE: " + config.Destination + " - utente: " + (string.IsNullOrWhiteSpace(config.DestinationUsername) ? "account Windows corrente" : config.DestinationUsername), true);
                 using (var destinationConnection = new NetworkConnection(config.Destination, config.DestinationUsername, destinationPassword))
                 {
+                    if (anyCloud)
+                    {
+                        if (config.ProprietaryArchive)
+                        {
+                            // Archivio ZalnoNia richiesto: la destinazione è creata localmente e le sorgenti
+                            // cloud sono prelevate temporaneamente con rclone prima della chiusura del file.
+                            string archiveRclone = CloudSupport.ResolveRclonePath(config);
+                            if (string.IsNullOrWhiteSpace(archiveRclone))
+                            {
+                                throw new System.IO.FileNotFoundException(Localization.L("rclone non è installato o selezionato. Aprire la scheda Cloud."));
+                            }
+                            if (CloudSupport.IsCloudPath(config.Destination))
+                            {
+                                throw new InvalidOperationException(Localization.L("L'archivio proprietario .emmebackup deve essere creato su una destinazione locale o NAS."));
+                            }
+                            RunCloudProprietaryBackup(config, archiveRclone, encryptionPassword, token);
+                            return;
+                        }
+                        RunCloudBackup(config, encryptionPassword, token);
+                        return;
+                    }
                     _log("FASE 2 - Verifica accesso e preparazione della destinazione", true);
                     _progress.Report(new BackupProgress { Percent = 0, CurrentItem = "Verifica accesso alle sorgenti...", FilesProcessed = 0, TotalFiles = 0 });
                     foreach (var source in config.Sources)
@@ -830,6 +830,8 @@ namespace WelleVik
 
             var appFolder = Path.Combine(parent, "WelleVik", "Work");
             Directory.CreateDirectory(appFolder);
+            // Cartelle di lavoro rimaste da esecuzioni interrotte: i backup non girano in parallelo.
+            foreach (var stale in Directory.GetDirectories(appFolder, "job_*")) { try { LongPathSupport.DeleteDirectoryRecursive(stale); } catch { } }
             try { File.SetAttributes(appFolder, File.GetAttributes(appFolder) | FileAttributes.Hidden); } catch { }
 
             var folder = Path.Combine(appFolder, "job_" + Guid.NewGuid().ToString("N"));
@@ -1506,6 +1508,7 @@ namespace WelleVik
                         producer.Join(5000);
                     }
 
+                    token.ThrowIfCancellationRequested();
                     if (producerError != null)
                         throw new IOException(Localization.L("Errore imprevisto durante la lettura dei file sorgente per l'archivio."), producerError);
                 }
@@ -1692,9 +1695,9 @@ namespace WelleVik
 
         private void ValidateDestinationMappings(AppConfig config)
         {
-            // For the single-output archive modes source roots live inside one .zip/.emmebackup/.emmecrypt
+            // For the single-output archive modes source roots live inside one .zip/.emmebackup
             // container, so we skip the raw-filesystem destination-collision check for them.
-            if (config.EncryptionEnabled || config.ProprietaryArchive || config.Sources == null || config.Sources.Count < 2) return;
+            if ((config.EncryptionEnabled && !config.EncryptIndividualFiles) || config.ProprietaryArchive || config.Sources == null || config.Sources.Count < 2) return;
 
             var occupied = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var source in config.Sources)

@@ -22,7 +22,8 @@ namespace WelleVik.Tests
         private sealed class SyncProgress : IProgress<BackupProgress>
         {
             public int Count;
-            public void Report(BackupProgress value) { Interlocked.Increment(ref Count); }
+            public Action<BackupProgress> Seen;
+            public void Report(BackupProgress value) { Interlocked.Increment(ref Count); Seen?.Invoke(value); }
         }
 
         public EngineTests()
@@ -137,6 +138,27 @@ namespace WelleVik.Tests
             clash.ProprietaryArchive = false;
             var conflict = Assert.Throws<InvalidOperationException>(() => Backup(clash));
             Assert.StartsWith(Localization.L("CONFLITTO DESTINAZIONE: le sorgenti '") + _a + Localization.L("' e '") + twin + "'", conflict.Message);
+            // Cifratura per singolo file: anche qui le due sorgenti finirebbero nella stessa cartella.
+            clash.EncryptionEnabled = clash.EncryptIndividualFiles = true;
+            conflict = Assert.Throws<InvalidOperationException>(() => Backup(clash, "pw"));
+            Assert.StartsWith(Localization.L("CONFLITTO DESTINAZIONE: le sorgenti '") + _a + Localization.L("' e '") + twin + "'", conflict.Message);
+
+            // Stop mentre il lettore anticipato attende un file lento: l'archivio non viene chiuso come completato.
+            string slow = Path.Combine(_root, "lento");
+            Directory.CreateDirectory(slow);
+            string fifo = Path.Combine(slow, "flusso");
+            Process.Start("mkfifo", "\"" + fifo + "\"").WaitForExit();
+            File.Delete(SingleArchive());
+            AppConfig stopped = Config(_a, slow);
+            stopped.ProprietaryArchive = true;
+            var stop = new CancellationTokenSource();
+            var writer = new Thread(() => { using (var w = new FileStream(fifo, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) { stop.Token.WaitHandle.WaitOne(); w.Write(new byte[4096], 0, 4096); } });
+            writer.Start();
+            var progress = new SyncProgress { Seen = p => { if (p.TotalFiles > 0 && p.FilesProcessed >= 2) stop.Cancel(); } };
+            var engine = new BackupEngine((m, d) => { lock (_log) _log.Add(m); }, progress);
+            Assert.ThrowsAny<OperationCanceledException>(() => engine.Run(stopped, string.Empty, string.Empty, string.Empty, stop.Token));
+            Assert.True(writer.Join(10000));
+            Assert.Empty(Directory.GetFiles(_dest, "*.emmebackup*"));
         }
 
         [Fact]
@@ -264,6 +286,11 @@ namespace WelleVik.Tests
             RetentionService.Apply(config, (m, d) => _log.Add(m));
             Assert.Equal(new[] { fresh, othersOld }.OrderBy(x => x), Directory.GetDirectories(_dest, "Backup_Documenti_*").OrderBy(x => x));
             Assert.DoesNotContain(_log, m => m.StartsWith("ERRORE CONSERVAZIONE"));
+
+            // Catalogo delle famiglie bloccato mentre si registra un nuovo set: le famiglie già note restano.
+            using (new FileStream(Path.Combine(AppConfig.DataFolder, "backup_families.dat"), FileMode.Open, FileAccess.Read, FileShare.None))
+                OldSet(config, 1);
+            Assert.True(BackupCatalog.TryGetFamily(fresh, out family));
         }
     }
 }

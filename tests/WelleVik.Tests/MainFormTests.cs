@@ -55,14 +55,26 @@ namespace WelleVik.Tests
         [Fact]
         public void WindowBuildsAllTenTabs()
         {
-            WithMainForm((form, seen) =>
+            // Impostazioni illeggibili all'avvio: la finestra parte con i valori predefiniti e il file resta in config.xml.bak.
+            string saved = File.Exists(AppConfig.ConfigPath) ? File.ReadAllText(AppConfig.ConfigPath) : null;
+            File.WriteAllText(AppConfig.ConfigPath, "<AppConfig><Destination>rotto");
+            try
             {
-                TabControl tabs = (TabControl)((TableLayoutPanel)form.Controls[0]).Controls.Cast<Control>().First(c => c is TabControl);
-                Assert.Equal(new[] { "Backup", "Cloud", "Preferenze", "Prestazioni", "Crittografia", "Pianificazione", "Conservazione", "Mail", "Attivazione", "Aiuto" },
-                    tabs.TabPages.Cast<TabPage>().Select(p => p.Text).ToArray());
-                Assert.All(tabs.TabPages.Cast<TabPage>(), p => Assert.NotEmpty(p.Controls));
-                return Task.FromResult(0);
-            });
+                WithMainForm((form, seen) =>
+                {
+                    TabControl tabs = (TabControl)((TableLayoutPanel)form.Controls[0]).Controls.Cast<Control>().First(c => c is TabControl);
+                    Assert.Equal(new[] { "Backup", "Cloud", "Preferenze", "Prestazioni", "Crittografia", "Pianificazione", "Conservazione", "Mail", "Attivazione", "Aiuto" },
+                        tabs.TabPages.Cast<TabPage>().Select(p => p.Text).ToArray());
+                    Assert.All(tabs.TabPages.Cast<TabPage>(), p => Assert.NotEmpty(p.Controls));
+                    return Task.FromResult(0);
+                });
+                Assert.Equal("<AppConfig><Destination>rotto", File.ReadAllText(AppConfig.ConfigPath + ".bak"));
+            }
+            finally
+            {
+                File.Delete(AppConfig.ConfigPath + ".bak");
+                if (saved != null) File.WriteAllText(AppConfig.ConfigPath, saved);
+            }
         }
 
         [Fact]
