@@ -107,7 +107,7 @@ namespace WelleVik
 
         public static void SendMessage(string accessToken, byte[] message)
         {
-            string raw = Convert.ToBase64String(message).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            string raw = UrlBase64(message);
             Call(client =>
             {
                 client.Headers[HttpRequestHeader.Authorization] = "Bearer " + accessToken;
