@@ -636,13 +636,13 @@ namespace WelleVik
                 string staging = CreateCloudBatchWorkFolder();
                 try
                 {
-                    var relativePathsWithCrlf = batch
+                    var relativePaths = batch
                         .Select(x => x.RelativePath)
                         .ToList();
                     bool stagedOk = false;
                     try
                     {
-                        CloudSupport.CopyCloudBatchToDirectory(rclone, remoteRoot, relativePathsWithCrlf, staging, maxParallel, token);
+                        CloudSupport.CopyCloudBatchToDirectory(rclone, remoteRoot, relativePaths, staging, maxParallel, token);
                         stagedOk = true;
                     }
                     catch (OperationCanceledException) { throw; }
