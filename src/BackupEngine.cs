@@ -600,11 +600,10 @@ namespace WelleVik
                     item.RelativePath.IndexOf('\r') >= 0 || item.RelativePath.IndexOf('\n') >= 0)
                 {
                     var directEntry = sanitizer.SanitizePath(item.ArchiveEntry);
-                    var directItem = item;
                     long chunkProcessed = processed;
                     long chunkProcessedBytes = processedCloudBytes;
                     chunkWriter.AddChunk(archive =>
-                        AddCloudToArchive(archive, rclone, directItem, directEntry, compressionMode, token, ref chunkProcessed, total, ref chunkProcessedBytes, totalCloudBytes, cloudByteProgress));
+                        AddCloudToArchive(archive, rclone, item, directEntry, compressionMode, token, ref chunkProcessed, total, ref chunkProcessedBytes, totalCloudBytes, cloudByteProgress));
                     processed = chunkProcessed;
                     processedCloudBytes = chunkProcessedBytes;
                     i++;
@@ -657,24 +656,21 @@ namespace WelleVik
                         {
                             token.ThrowIfCancellationRequested();
                             var safeEntry = sanitizer.SanitizePath(itemToRetry.ArchiveEntry);
-                            var retryItem = itemToRetry;
                             long retryProcessed = processed;
                             long retryProcessedBytes = processedCloudBytes;
                             chunkWriter.AddChunk(archive =>
-                                AddCloudToArchive(archive, rclone, retryItem, safeEntry, compressionMode, token, ref retryProcessed, total, ref retryProcessedBytes, totalCloudBytes, cloudByteProgress));
+                                AddCloudToArchive(archive, rclone, itemToRetry, safeEntry, compressionMode, token, ref retryProcessed, total, ref retryProcessedBytes, totalCloudBytes, cloudByteProgress));
                             processed = retryProcessed;
                             processedCloudBytes = retryProcessedBytes;
                         }
                         continue;
                     }
 
-                    var batchForWrite = batch;
-                    var sanitizerForBatch = sanitizer;
                     long batchProcessed = processed;
                     long batchProcessedBytes = processedCloudBytes;
                     chunkWriter.AddChunk(archive =>
                     {
-                        foreach (var currentItem in batchForWrite)
+                        foreach (var currentItem in batch)
                         {
                             token.ThrowIfCancellationRequested();
                             string staged = Path.Combine(staging, currentItem.RelativePath.Replace('/', Path.DirectorySeparatorChar));
@@ -686,7 +682,7 @@ namespace WelleVik
                                     _log("FILE CLOUD NON SALVATO: " + currentItem.CloudPath + " - file non disponibile dopo il trasferimento cloud.", true);
                                     continue;
                                 }
-                                string safeEntry = sanitizerForBatch.SanitizePath(currentItem.ArchiveEntry);
+                                string safeEntry = sanitizer.SanitizePath(currentItem.ArchiveEntry);
                                 AddStagedCloudToArchive(archive, staged, currentItem.CloudPath, safeEntry, compressionMode, token);
                             }
                             catch (OperationCanceledException) { throw; }
