@@ -1152,8 +1152,7 @@ namespace WelleVik
                 ? PerformanceDefaults.DiskCopyConcurrency
                 : requestedConcurrency;
             if (requested < 1) requested = 1;
-            int bounded = Math.Max(1, Math.Min(requested, CloudStreamingSafetyMaxParallel));
-            return bounded;
+            return Math.Max(1, Math.Min(requested, CloudStreamingSafetyMaxParallel));
         }
 
         private static bool IsNetworkDestination(string destination)
