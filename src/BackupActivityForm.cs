@@ -29,7 +29,7 @@ namespace WelleVik
         {
             _stopAction = stopAction;
             _hiddenAction = hiddenAction;
-            Text = Localization.L("Attività backup - v") + "2.91";
+            Text = Localization.L("Attività backup - v") + VersionInfo.ProductVersion;
             Icon = icon;
             StartPosition = FormStartPosition.CenterParent;
             // Finestra ridimensionabile con contenuto scorrevole.
