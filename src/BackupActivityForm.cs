@@ -73,7 +73,7 @@ namespace WelleVik
                 Text = Localization.L("BACKUP IN CORSO..."),
                 Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 15F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(244, 135, 29),
+                ForeColor = UiTheme.Orange,
                 TextAlign = ContentAlignment.MiddleLeft
             };
             _status = new Label
@@ -177,7 +177,7 @@ namespace WelleVik
         {
             _running = true;
             _title.Text = Localization.L("BACKUP IN CORSO...");
-            _title.ForeColor = Color.FromArgb(244, 135, 29);
+            _title.ForeColor = UiTheme.Orange;
             _status.Text = Localization.L("Stato: backup attivo");
             _status.ForeColor = Color.DarkGreen;
             _current.Text = Localization.L("Elemento in elaborazione:");
@@ -274,7 +274,7 @@ namespace WelleVik
             FlushPendingLog();
             _stopClose.Text = Localization.L("CHIUDI");
             _stopClose.Enabled = true;
-            _stopClose.BackColor = Color.FromArgb(0, 113, 189);
+            _stopClose.BackColor = UiTheme.Blue;
         }
 
         protected override void Dispose(bool disposing)
