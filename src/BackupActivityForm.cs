@@ -204,14 +204,14 @@ namespace WelleVik
             // Quanto arriva dai thread di backup passa solo da questa coda;
             // la finestra non viene toccata: il timer di FlushPendingLog
             // svuota la coda nell'interfaccia a blocchi.
-            StringBuilder c = new StringBuilder(line.Length);
+            StringBuilder clean = new StringBuilder(line.Length);
             foreach (char ch in line)
             {
                 if (ch != '\r' && ch != '\n' && ch != '\t' && char.IsControl(ch)) continue;
-                c.Append(ch);
+                clean.Append(ch);
             }
-            if (c.Length == 0) return;
-            _pendingLog.Enqueue(c.ToString());
+            if (clean.Length == 0) return;
+            _pendingLog.Enqueue(clean.ToString());
         }
 
         void FlushPendingLog()
