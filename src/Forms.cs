@@ -220,10 +220,9 @@ namespace WelleVik
                 }
                 if (encrypted)
                 {
-                    bool captureLegacy = legacyEncrypted; string capturePath = _archivePath; string capturePassword = password;
-                    using (var wait = new DecryptProgressForm(Localization.L("Apertura backup cifrato"), (token, progress) => captureLegacy
-                        ? (object)ProprietaryBackupService.OpenLegacyEncrypted(capturePath, capturePassword, token, progress)
-                        : (object)ProprietaryBackupService.Open(capturePath, capturePassword, token, progress)))
+                    using (var wait = new DecryptProgressForm(Localization.L("Apertura backup cifrato"), (token, progress) => legacyEncrypted
+                        ? ProprietaryBackupService.OpenLegacyEncrypted(_archivePath, password, token, progress)
+                        : ProprietaryBackupService.Open(_archivePath, password, token, progress)))
                     {
                         var decision = wait.ShowDialog(this);
                         if (decision == DialogResult.Cancel || wait.Error is OperationCanceledException) { Close(); return; }
