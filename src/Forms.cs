@@ -122,8 +122,7 @@ namespace WelleVik
             if (info.TotalBytes > 0)
             {
                 if (_bar.Style != ProgressBarStyle.Continuous) _bar.Style = ProgressBarStyle.Continuous;
-                int value = (int)Math.Min(1000L, Math.Max(0L, info.BytesProcessed * 1000L / info.TotalBytes));
-                _bar.Value = value;
+                _bar.Value = (int)Math.Min(1000L, Math.Max(0L, info.BytesProcessed * 1000L / info.TotalBytes));
             }
         }
     }
