@@ -327,9 +327,9 @@ namespace WelleVik
         private void OpenSelectedFolder()
         {
             if (_list.SelectedItems.Count != 1) return;
-            var ex = _list.SelectedItems[0].Tag as ExplorerItem;
-            if (ex == null || !ex.IsFolder) return;
-            var node = FindNodeByPath(_tree.Nodes[0], ex.ArchivePath);
+            var explorerItem = _list.SelectedItems[0].Tag as ExplorerItem;
+            if (explorerItem == null || !explorerItem.IsFolder) return;
+            var node = FindNodeByPath(_tree.Nodes[0], explorerItem.ArchivePath);
             if (node != null) _tree.SelectedNode = node;
         }
 
@@ -351,8 +351,8 @@ namespace WelleVik
             var selected = new List<ExplorerItem>();
             foreach (ListViewItem lv in _list.SelectedItems)
             {
-                var ex = lv.Tag as ExplorerItem;
-                if (ex != null) selected.Add(ex);
+                var explorerItem = lv.Tag as ExplorerItem;
+                if (explorerItem != null) selected.Add(explorerItem);
             }
             if (selected.Count == 0) { System.Windows.Forms.MessageBox.Show(Localization.L("Selezionare almeno un file o una cartella."), Localization.L("Esplora backup"), MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             string destination = null;
