@@ -369,7 +369,7 @@ namespace WelleVik
             finally { ForceDeleteFile(zip); }
         }
 
-        public static Task CheckAndRepairRcloneAsync(string rclonePath)
+        public static Task CheckRcloneAsync(string rclonePath)
         {
             return Task.Run(() =>
             {

@@ -341,7 +341,7 @@ namespace WelleVik
                 try
                 {
                     SetCloudBusy(true, Localization.L("Verifica rclone selezionato..."));
-                    await CloudSupport.CheckAndRepairRcloneAsync(dialog.FileName);
+                    await CloudSupport.CheckRcloneAsync(dialog.FileName);
                     _config.RclonePath = dialog.FileName;
                     _config.Save();
                     cloudRclonePath.Text = dialog.FileName;
