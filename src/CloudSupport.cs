@@ -628,7 +628,7 @@ namespace WelleVik
         }
 
         // Pulizia del file di prova: anche prima che il remote esista, quindi nessun errore viene propagato.
-        public static Task DeleteLocalAndCloudPathAsync(string rclone, string remote, string remotePath)
+        public static Task DeleteCloudPathAsync(string rclone, string remote, string remotePath)
         {
             return Task.Run(() =>
             {

@@ -408,7 +408,7 @@ namespace WelleVik
 
                     string probePath = CloudSupport.CreateTemporaryProbeFile();
                     string remotePath = remote + ":ZALNONIA_TEST_EQUILIBRIO.txt";
-                    await CloudSupport.DeleteLocalAndCloudPathAsync(rclone, remote, remotePath);
+                    await CloudSupport.DeleteCloudPathAsync(rclone, remote, remotePath);
                     activeCloudConnectionRemote = remote;
                     activeCloudConnectionProvider = provider;
                     activeCloudConnectionWasConfigured = false;
@@ -424,7 +424,7 @@ namespace WelleVik
                         activeCloudConnectionProvider = null;
                         activeCloudConnectionWasConfigured = false;
                         activeCloudConnectionCancelRequested = false;
-                        await CloudSupport.DeleteLocalAndCloudPathAsync(rclone, remote, remotePath);
+                        await CloudSupport.DeleteCloudPathAsync(rclone, remote, remotePath);
                         CloudSupport.ForceDeleteFile(probePath);
                     }
                     SetRemoteVerified(remote, true);
