@@ -615,7 +615,7 @@ namespace WelleVik
         }
 
         // Il chiamante passa sempre false; le credenziali Synology sono cancellate a parte.
-        public static Task DeleteRemoteAsync(string rclone, string remote, bool flag)
+        public static Task DeleteRemoteAsync(string rclone, string remote, bool deleteSynologyCredentials)
         {
             return Task.Run(() => DeleteRemote(rclone, remote));
         }
