@@ -111,16 +111,15 @@ namespace WelleVik
                     return;
                 }
 
-                string scheduledOwnerProfileName = ownerName;
                 if (!string.IsNullOrWhiteSpace(profileName) &&
-                    !string.Equals(profileName, scheduledOwnerProfileName, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(profileName, ownerName, StringComparison.OrdinalIgnoreCase))
                 {
                     ScheduleService.Apply(config);
                     LogScheduledMessage(effectiveProfileName, "RICHIESTA IGNORATA: attivita pianificata obsoleta; pianificazione Windows riallineata.");
                     return;
                 }
 
-                AppConfig scheduledConfig = LoadScheduledConfiguration(scheduledOwnerProfileName);
+                AppConfig scheduledConfig = LoadScheduledConfiguration(ownerName);
                 NormalizeCloudLocalArchive(scheduledConfig);
                 _config = scheduledConfig;
 
@@ -257,8 +256,7 @@ namespace WelleVik
                     await _backupTask;
                     await Task.Run(() => RetentionService.Apply(config, delegate(string message, bool detail) { WriteLog(message, detail, config.FullLog); }));
 
-                    string historyResult = _backupErrorCount > 0 ? "Completato con errori" : "Completato";
-                    historyOutcome = historyResult;
+                    historyOutcome = _backupErrorCount > 0 ? "Completato con errori" : "Completato";
                     status.Text = Localization.L(historyOutcome);
                     if (_activityForm != null && !_activityForm.IsDisposed)
                         _activityForm.Finish(false, _backupErrorCount > 0 ? Localization.L("Sono presenti segnalazioni nel log.") : null);

@@ -220,8 +220,6 @@ namespace WelleVik
                             }
                             bool isProprietaryEncrypted = isEmmebackupExt && !legacyMagic && header != null && header.Encrypted;
 
-                            string titleForDialog = title;
-
                             // The progress form runs the work, passing its cancellation token and progress sink.
                             Func<CancellationToken, IProgress<EncryptionService.DecryptProgress>, object> restoreWork =
                                 (token, progress) =>
@@ -295,7 +293,7 @@ namespace WelleVik
                                     }
                                 };
 
-                            using (var occ = new DecryptProgressForm(titleForDialog, restoreWork))
+                            using (var occ = new DecryptProgressForm(title, restoreWork))
                             {
                                 var rc = occ.ShowDialog(this);
                                 if (rc == DialogResult.Cancel || occ.Error is OperationCanceledException)

@@ -308,8 +308,7 @@ namespace WelleVik
         {
             List<string> profiles = AppConfig.ListProfiles();
             string oldName = string.IsNullOrWhiteSpace(_config.ProfileName) ? "Predefinita" : _config.ProfileName;
-            string suggested = oldName;
-            using (ConfigurationNameDialog dialog = new ConfigurationNameDialog(Localization.L("Salva configurazione"), Localization.L("Assegna un nome alla configurazione. Puoi anche scegliere un nome gia esistente per aggiornarlo."), profiles, suggested, true))
+            using (ConfigurationNameDialog dialog = new ConfigurationNameDialog(Localization.L("Salva configurazione"), Localization.L("Assegna un nome alla configurazione. Puoi anche scegliere un nome gia esistente per aggiornarlo."), profiles, oldName, true))
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 string name = dialog.SelectedName;
