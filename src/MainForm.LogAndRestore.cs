@@ -248,7 +248,7 @@ namespace WelleVik
                                                     });
                                             }
                                         }
-                                        return (object)null;
+                                        return null;
                                     }
                                     else if (isEmmebackupExt)
                                     {
@@ -277,7 +277,7 @@ namespace WelleVik
                                                     });
                                             }
                                         }
-                                        return (object)null;
+                                        return null;
                                     }
                                     else
                                     {
@@ -289,7 +289,7 @@ namespace WelleVik
                                             capturePassword,
                                             token,
                                             progress);
-                                        return (object)null;
+                                        return null;
                                     }
                                 };
 
