@@ -293,13 +293,13 @@ namespace WelleVik
                                     }
                                 };
 
-                            using (var occ = new DecryptProgressForm(title, restoreWork))
+                            using (var progressForm = new DecryptProgressForm(title, restoreWork))
                             {
-                                var rc = occ.ShowDialog(this);
-                                if (rc == DialogResult.Cancel || occ.Error is OperationCanceledException)
+                                var rc = progressForm.ShowDialog(this);
+                                if (rc == DialogResult.Cancel || progressForm.Error is OperationCanceledException)
                                     return;
-                                if (occ.Error != null)
-                                    throw occ.Error;
+                                if (progressForm.Error != null)
+                                    throw progressForm.Error;
                             }
                         }
                         MessageBox.Show(Localization.L("Ripristino completato."), "WelleVik", MessageBoxButtons.OK, MessageBoxIcon.Information);
