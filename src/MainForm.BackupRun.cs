@@ -246,7 +246,7 @@ namespace WelleVik
 
             string historyOutcome = null;
             string historyErrorMessage = null;
-            string balloonMessage = null;
+            string finalMessage = null;
             string finalMessageTitle = "WelleVik";
             MessageBoxIcon dialogIcon = MessageBoxIcon.Information;
             try
@@ -260,7 +260,7 @@ namespace WelleVik
                     status.Text = Localization.L(historyOutcome);
                     if (_activityForm != null && !_activityForm.IsDisposed)
                         _activityForm.Finish(false, _backupErrorCount > 0 ? Localization.L("Sono presenti segnalazioni nel log.") : null);
-                    balloonMessage = _backupErrorCount > 0 ? Localization.L("Backup completato con segnalazioni. Controllare il log.") : Localization.L("Backup completato correttamente.");
+                    finalMessage = _backupErrorCount > 0 ? Localization.L("Backup completato con segnalazioni. Controllare il log.") : Localization.L("Backup completato correttamente.");
                     dialogIcon = _backupErrorCount > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information;
                 }
                 catch (OperationCanceledException)
@@ -270,7 +270,7 @@ namespace WelleVik
                     if (_activityForm != null && !_activityForm.IsDisposed) _activityForm.Finish(true, null);
                     historyOutcome = "Interrotto";
                     historyErrorMessage = Localization.L("Backup interrotto dall'utente.");
-                    balloonMessage = Localization.L("Backup interrotto.");
+                    finalMessage = Localization.L("Backup interrotto.");
                     dialogIcon = MessageBoxIcon.Warning;
                 }
                 catch (Exception ex)
@@ -280,7 +280,7 @@ namespace WelleVik
                     if (_activityForm != null && !_activityForm.IsDisposed) _activityForm.Finish(false, ex.Message);
                     historyOutcome = "Fallito";
                     historyErrorMessage = ex.Message;
-                    balloonMessage = ex.Message;
+                    finalMessage = ex.Message;
                     finalMessageTitle = Localization.L("Errore backup");
                     dialogIcon = MessageBoxIcon.Error;
                 }
@@ -322,7 +322,7 @@ namespace WelleVik
                         Destination = config.Destination,
                         Result = registerResult,
                         DurationSeconds = (int)Math.Max(0, (DateTime.Now - _backupStartedAt).TotalSeconds),
-                        Message = string.IsNullOrWhiteSpace(historyErrorMessage) ? (balloonMessage ?? historyOutcome) : historyErrorMessage,
+                        Message = string.IsNullOrWhiteSpace(historyErrorMessage) ? (finalMessage ?? historyOutcome) : historyErrorMessage,
                         LogPath = _currentLogPath
                     });
                 }
@@ -332,8 +332,8 @@ namespace WelleVik
             if (unattended) LogScheduledMessage(config.ProfileName, "Backup programmato terminato. Esito tecnico: " + (historyOutcome ?? "n.d."));
             if (!string.IsNullOrEmpty(historyOutcome))
                 await SendBackupMailSafeAsync(config, historyOutcome, historyErrorMessage);
-            if (!unattended && !string.IsNullOrEmpty(balloonMessage))
-                MessageBox.Show(balloonMessage, finalMessageTitle, MessageBoxButtons.OK, dialogIcon);
+            if (!unattended && !string.IsNullOrEmpty(finalMessage))
+                MessageBox.Show(finalMessage, finalMessageTitle, MessageBoxButtons.OK, dialogIcon);
         }
     }
 }
