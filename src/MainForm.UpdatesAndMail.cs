@@ -284,10 +284,10 @@ namespace WelleVik
             bool signalled = _scheduledSignal != null && _scheduledSignal.WaitOne(0);
             if (_backupTask != null && !_backupTask.IsCompleted) return;
             if (!signalled && !ScheduledRequestQueue.HasPending) return;
+            string ownerProfile;
             string profile;
-            string schedule;
-            if (ScheduledRequestQueue.TryDequeue(out profile, out schedule))
-                await RunScheduledBackupAsync(profile, schedule);
+            if (ScheduledRequestQueue.TryDequeue(out ownerProfile, out profile))
+                await RunScheduledBackupAsync(ownerProfile, profile);
             else if (signalled)
                 await RunScheduledBackupAsync(null, null);
         }
