@@ -268,7 +268,7 @@ namespace WelleVik
             await DisconnectGmailAsync();
         }
 
-        private async void ScheduledTimer_Tick(object sender, EventArgs e)
+        private async void InstanceSignalTimer_Tick(object sender, EventArgs e)
         {
             if (_activateSignal != null && _activateSignal.WaitOne(0))
             {

@@ -72,7 +72,7 @@ namespace WelleVik
             if (_scheduledSignal == null && _activateSignal == null) return;
             _instanceSignalTimer = new Timer();
             _instanceSignalTimer.Interval = 400;
-            _instanceSignalTimer.Tick += ScheduledTimer_Tick;
+            _instanceSignalTimer.Tick += InstanceSignalTimer_Tick;
             _instanceSignalTimer.Tick += async (s, e) =>
             {
                 try
