@@ -83,7 +83,7 @@ namespace WelleVik
             }
         }
 
-        private async void RunScheduledBackupFromTray()
+        private async void StartBackupOrShowActivity()
         {
             if (backupUiRunning)
             {

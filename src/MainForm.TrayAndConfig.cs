@@ -23,7 +23,7 @@ namespace WelleVik
             stopButton.Enabled = false;
             save.Click += (s, e) => SaveNamedConfiguration();
             profiles.Click += (s, e) => OpenBackupProfiles();
-            startButton.Click += (s, e) => RunScheduledBackupFromTray();
+            startButton.Click += (s, e) => StartBackupOrShowActivity();
             reportButton.Click += (s, e) => ShowActivityRegister();
             logButton.Click += (s, e) => ShowCurrentLog();
             stopButton.Click += (s, e) => StopBackup();
@@ -92,7 +92,7 @@ namespace WelleVik
             var exitItem = new ToolStripMenuItem(Localization.L("Esci completamente"));
             openItem.Click += delegate { ShowMainWindowFromTray(); };
             activityTrayItem.Click += delegate { ShowBackupActivityFromTray(); };
-            runNow.Click += delegate { RunScheduledBackupFromTray(); };
+            runNow.Click += delegate { StartBackupOrShowActivity(); };
             exitItem.Click += delegate { Close(); };
             scheduleTrayMenu.Items.Add(openItem);
             scheduleTrayMenu.Items.Add(activityTrayItem);
