@@ -50,7 +50,7 @@ namespace WelleVik
             }
         }
 
-        private async void OpenSelectProfileFromTray()
+        private async void ShowMainWindowAndStartBackup()
         {
             ShowMainWindowFromTray();
             await StartBackupAsync();
