@@ -18,17 +18,17 @@ namespace WelleVik
         private sealed class AuthController
         {
             public MainForm Owner;
-            public string provider;
-            public string remote;
+            public string Provider;
+            public string Remote;
 
-            public async void connectAsyncHandler(object sender, EventArgs e)
+            public async void ConnectAsyncHandler(object sender, EventArgs e)
             {
-                try { await Owner.ConnectCloudAsync(provider, remote); }
+                try { await Owner.ConnectCloudAsync(Provider, Remote); }
                 catch (Exception ex) { MessageBox.Show(ex.Message, Localization.L("Errore"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
             }
-            public async void disconnectAsyncHandler(object sender, EventArgs e)
+            public async void DisconnectAsyncHandler(object sender, EventArgs e)
             {
-                try { await Owner.DisconnectCloudAsync(remote); }
+                try { await Owner.DisconnectCloudAsync(Remote); }
                 catch (Exception ex) { MessageBox.Show(ex.Message, Localization.L("Errore"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
             }
         }
