@@ -369,7 +369,7 @@ namespace WelleVik
             return CloudSupport.InstallOrUpdateRclone(text => BeginInvoke(new Action(() => { cloudGlobalStatus.Text = text; })));
         }
 
-        private async void createConfigurationAsyncHandler(object sender, EventArgs e)
+        private async void SelectRcloneAsyncHandler(object sender, EventArgs e)
         {
             try { await SelectRcloneAsync(); }
             catch (Exception ex) { MessageBox.Show(ex.Message, Localization.L("Errore"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
