@@ -115,7 +115,7 @@ namespace WelleVik {
     private async Task RunScheduledProfileAsync(string ownerProfileName, string profileName) {
       AppConfig oldConfig = _config;
       CancellationTokenSource oldCts = _cts;
-      string ownerLogPath = ownerProfileName + "|" + profileName;
+      string logProfileName = ownerProfileName + "|" + profileName;
       try {
         AppConfig scheduledConfig = LoadScheduledConfiguration(profileName);
         _config = scheduledConfig;
@@ -128,7 +128,7 @@ namespace WelleVik {
           cfg.Save();
         } catch { }
       } catch (Exception ex) {
-        LogScheduledError(ownerLogPath, ex);
+        LogScheduledError(logProfileName, ex);
         try {
           AppConfig cfg = AppConfig.LoadNamed(ownerProfileName);
           cfg.LastRunUtc = DateTime.UtcNow.ToString("o");
