@@ -377,9 +377,9 @@ namespace WelleVik
 
         private static UpdateCheckResult CheckForUpdates() { return UpdateService.Check(); }
 
-        private static bool IsNotBlank(string x) { return !string.IsNullOrWhiteSpace(x); }
+        private static bool IsNotBlank(string value) { return !string.IsNullOrWhiteSpace(value); }
 
-        private static BackupSource CreateSourceFromPath(string x) { return new BackupSource { Path = x }; }
+        private static BackupSource CreateSourceFromPath(string path) { return new BackupSource { Path = path }; }
 
         private void ApplyBackupProgress(BackupProgress p)
         {
