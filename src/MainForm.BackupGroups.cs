@@ -155,8 +155,8 @@ namespace WelleVik
         {
             GroupBox box = new GroupBox { Text = Localization.L("Credenziali di rete"), Dock = DockStyle.Fill, Padding = new Padding(12) };
             disconnectNetworkOnExit = new CheckBox { Text = Localization.L("Rimuovi le connessioni e le credenziali di rete usate dal programma all'uscita"), Location = new Point(18, 30), AutoSize = true };
-            Label text = new Label { Text = Localization.L("Alla chiusura vengono disconnesse le sessioni SMB aperte per sorgenti e destinazione, impedendo l'accesso successivo senza nuove credenziali."), Location = new Point(38, 58), AutoSize = true, ForeColor = Color.DimGray };
-            box.Controls.Add(disconnectNetworkOnExit); box.Controls.Add(text);
+            Label description = new Label { Text = Localization.L("Alla chiusura vengono disconnesse le sessioni SMB aperte per sorgenti e destinazione, impedendo l'accesso successivo senza nuove credenziali."), Location = new Point(38, 58), AutoSize = true, ForeColor = Color.DimGray };
+            box.Controls.Add(disconnectNetworkOnExit); box.Controls.Add(description);
             return box;
         }
 
