@@ -211,7 +211,7 @@ namespace WelleVik
             _activityForm.Show(this);
             _activityForm.BringToFront();
             WriteLog("=== WELLEVIK - LOG DIAGNOSTICO IN TEMPO REALE ===", false, config.FullLog);
-            WriteLog("Versione programma: 2.91", false, config.FullLog);
+            WriteLog("Versione programma: " + VersionInfo.ProductVersion, false, config.FullLog);
             WriteLog("Avvio: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), false, config.FullLog);
             WriteLog("Backup avviato.", false, config.FullLog);
             if (unattended) LogScheduledMessage(config.ProfileName, "Backup programmato avviato: " + _backupStartedAt.ToString("G"));

@@ -107,7 +107,7 @@ namespace WelleVik
         // ---- Interfaccia utente ----
         private void InitializeUi()
         {
-            Text = "ZalnoNia - Backup v2.91";
+            Text = "ZalnoNia - Backup v" + VersionInfo.ProductVersion;
             Icon = LoadIcon();
             StartPosition = FormStartPosition.CenterScreen;
             MinimumSize = new Size(820, 620);
