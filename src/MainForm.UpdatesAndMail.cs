@@ -14,8 +14,7 @@ namespace WelleVik
     {
         private async Task CheckCloudRemotesAsync()
         {
-            string rclone;
-            rclone = CurrentRclonePath();
+            string rclone = CurrentRclonePath();
             if (string.IsNullOrWhiteSpace(rclone))
             {
                 cloudGlobalStatus.Text = Localization.L("rclone non installato: le funzioni cloud non sono disponibili.");
@@ -29,14 +28,11 @@ namespace WelleVik
             cloudRclonePath.Text = rclone;
             cloudGlobalStatus.Text = Localization.L("Controllo automatico degli account cloud in corso...");
             cloudGlobalStatus.ForeColor = Color.DarkOrange;
-            int configured;
-            int verified;
-            configured = 0;
-            verified = 0;
+            int configured = 0;
+            int verified = 0;
             foreach (string remote in new List<string>(cloudStatusLabels.Keys))
             {
-                bool remoteConfigured;
-                remoteConfigured = await Task.Run<bool>(delegate() { return CloudSupport.IsRemoteConfigured(rclone, remote); });
+                bool remoteConfigured = await Task.Run<bool>(delegate() { return CloudSupport.IsRemoteConfigured(rclone, remote); });
                 if (!remoteConfigured)
                 {
                     SetRemoteVerified(remote, false);
@@ -98,8 +94,7 @@ namespace WelleVik
                 return;
             }
 
-            UpdateCheckResult result;
-            result = await Task.Run<UpdateCheckResult>(delegate() { return UpdateService.Check(); });
+            UpdateCheckResult result = await Task.Run<UpdateCheckResult>(delegate() { return UpdateService.Check(); });
             if (IsDisposed || updateStatusLabel == null)
             {
                 return;
@@ -172,10 +167,8 @@ namespace WelleVik
 
             try
             {
-                AppConfig cfg;
-                string password;
-                cfg = ReadUi();
-                password = mailPassword.Text;
+                AppConfig cfg = ReadUi();
+                string password = mailPassword.Text;
                 await Task.Run(delegate()
                 {
                     MailService.Send(cfg, password, "Test - " + (cfg.MailSubject ?? "WelleVik"),
@@ -202,11 +195,9 @@ namespace WelleVik
         {
             try
             {
-                AppConfig cfg;
-                cfg = ReadUi();
+                AppConfig cfg = ReadUi();
                 mailGmailStatus.Text = Localization.L("Attendi il completamento nel browser...");
-                string sender;
-                sender = await Task.Run<string>(delegate() { return GmailOAuthService.Authorize(cfg); });
+                string sender = await Task.Run<string>(delegate() { return GmailOAuthService.Authorize(cfg); });
                 _config = cfg;
                 _config.Save();
                 if (!string.IsNullOrWhiteSpace(sender))
@@ -233,10 +224,8 @@ namespace WelleVik
                 return;
             }
 
-            AppConfig cfg;
-            cfg = ReadUi();
-            string refreshToken;
-            refreshToken = CredentialProtector.Unprotect(cfg.MailGoogleRefreshTokenProtected);
+            AppConfig cfg = ReadUi();
+            string refreshToken = CredentialProtector.Unprotect(cfg.MailGoogleRefreshTokenProtected);
             try
             {
                 if (!string.IsNullOrWhiteSpace(refreshToken))
