@@ -16,7 +16,7 @@ namespace WelleVik
             UpdateCheckResult result = new UpdateCheckResult();
             result.Success = false;
             result.UpdateAvailable = false;
-            result.LatestVersion = WelleVik.VersionInfo.ProductVersion;
+            result.LatestVersion = VersionInfo.ProductVersion;
             result.DownloadPageUrl = FallbackDownloadPageUrl;
             result.Error = string.Empty;
             result.FailureKind = string.Empty;
@@ -58,7 +58,7 @@ namespace WelleVik
                 }
 
                 Version local;
-                if (!Version.TryParse(NormalizeVersion(WelleVik.VersionInfo.ProductVersion), out local))
+                if (!Version.TryParse(NormalizeVersion(VersionInfo.ProductVersion), out local))
                 {
                     throw new InvalidDataException(Localization.L("Versione locale non valida."));
                 }
@@ -153,7 +153,7 @@ namespace WelleVik
             request.Method = "GET";
             request.Timeout = timeoutMilliseconds;
             request.ReadWriteTimeout = timeoutMilliseconds;
-            request.UserAgent = "WelleVik/" + WelleVik.VersionInfo.ProductVersion;
+            request.UserAgent = "WelleVik/" + VersionInfo.ProductVersion;
             request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
 
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
