@@ -41,7 +41,7 @@ namespace WelleVik
                 Text = Localization.L("PROFILI DI BACKUP INDIPENDENTI"),
                 Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 16F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(0, 113, 189),
+                ForeColor = UiTheme.Blue,
                 TextAlign = ContentAlignment.MiddleLeft
             };
             root.Controls.Add(title, 0, 0);
