@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WelleVik.Tests
 {
-    // BackupEngine guidato come StartBackupAsync (MainForm.3.cs): Run / RunCloudArchiveOnly, poi RetentionService.Apply.
+    // BackupEngine guidato come StartBackupAsync (MainForm.BackupRun.cs): Run / RunCloudArchiveOnly, poi RetentionService.Apply.
     public sealed class EngineTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "wv_eng_" + Guid.NewGuid().ToString("N"));

@@ -25,7 +25,7 @@ namespace WelleVik.Tests
             WithLanguage(AppLanguage.English, () =>
             {
                 Assert.Equal("Save", Localization.L("Salva"));
-                // Chiave duplicata con traduzioni diverse: vale la prima voce (WindowsForms3.cs).
+                // Chiave duplicata con traduzioni diverse: vale la prima voce (LocalizationStrings.cs).
                 Assert.Equal("Warning", Localization.L("Attenzione"));
                 Assert.Equal("Nessuna voce per questa chiave", Localization.L("Nessuna voce per questa chiave"));
                 Assert.Equal(string.Empty, Localization.L(string.Empty));
