@@ -57,6 +57,7 @@ namespace WelleVik.Tests
         {
             // Impostazioni illeggibili all'avvio: la finestra parte con i valori predefiniti e il file resta in config.xml.bak.
             string saved = File.Exists(AppConfig.ConfigPath) ? File.ReadAllText(AppConfig.ConfigPath) : null;
+            Directory.CreateDirectory(AppConfig.DataFolder);
             File.WriteAllText(AppConfig.ConfigPath, "<AppConfig><Destination>rotto");
             try
             {
